@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using AdvoNetCommon;
 using Velvitra.Ext.Data;
+using Velvitra.OnlineAkte.ProviderCommon;
 
 namespace Tests
 {
@@ -12,11 +14,35 @@ namespace Tests
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "oa" + Guid.NewGuid().ToString("N"));
     public readonly string Conn;
 
+    private bool _bSeeded;
+
     public Db()
     {
       Directory.CreateDirectory(Dir);
       Conn = Path.Combine(Dir, "kanzlei.db");
-      Exec(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ralmevo.sql")));
+      Exec(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sql", "Ralmevo.sql")));
+    }
+
+    /// <summary>
+    /// A provider of Kanzlei "Kanzlei" on a database with staff anna (MANR 1), client mueller
+    /// (BETNR 10) in Akte 1 of two, lawyer ra (BETNR 11) and the Akten's files under Dir/akten.
+    /// </summary>
+    public RalmevoProvider Provider(string strKanzlei = "Kanzlei")
+    {
+      ProviderConfiguration.Instance.Load();
+      if (!_bSeeded)
+        Exec("insert into SYSTEMVAR values ('Historie', 1, :1);"
+        + "insert into MITARBEITER values (1, 'AB', 'Anna Berg', 'anna', 'pw');"
+        + "insert into BET (BETNR, ANREDE, VORNAME, NAME, EMAIL, BENUTZER, PASSWORT) values (10, 'Herr', 'Max', 'Müller', 'm@example.org', 'mueller', 'pw'), (11, 'Herr', null, 'Ra Rech', null, 'ra', 'pw');"
+        + "insert into AKTEN (NR, AZ, RUBRUM) values (1, '1/26', 'Müller ./. Schmidt'), (2, '2/26', 'Meier ./. Kunz');"
+        + "insert into AKTEBET (AKTE, BETNR, ROLLE, BETREFF) values (1, 10, 'Mandant', 'Kauf'), (1, 11, 'Anwalt', null)", Path.Combine(Dir, "akten"));
+      _bSeeded = true;
+      return new RalmevoProvider(strKanzlei, "kanzlei", Conn, "kpw");
+    }
+
+    public static LoginDataProv Login(string strUser, LoginDataProv.eLoginType t = LoginDataProv.eLoginType.Mandant, string strPassword = "pw")
+    {
+      return new LoginDataProv { User = strUser, Password = strPassword, LoginType = t };
     }
 
     public void Exec(string strSql, params object[] args)

@@ -1,5 +1,5 @@
 using AdvoNetCommon;
-using AdvoNetCommon.AdvowareDB;
+using AdvoNetCommon.RalmevoDB;
 using Velvitra.OnlineAkte.ClientServer;
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 
-using OAData = Velvitra.OnlineAkte.ClientServer.CsDataSet;
 
 namespace Velvitra.OnlineAkte.ProviderCommon
 {
@@ -146,7 +145,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		{
 			if (null != logger)
 			{
-				logger.Log(loginData.Database + " / " + strMsg, eLogLevel.Detailed);
+				logger.Log(loginData.Database + " / " + strMsg, eLogLevel.information);
 			}
 		}
 
@@ -439,7 +438,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			{
 				Log(logger, gcd.loginData, string.Format("{0}: AddTermin: {1} am {2} mit FRNR {3}",
 					((LoginDataProv)gcd.loginData).User, rowTermin.TEXT, rowTermin.DATUM, rowTermin.FRNR));
-				l.Add(AdvowareDBHelper.AddTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, rowTermin));
+				l.Add(RalmevoDBHelper.AddTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, rowTermin));
 			}
 			return l.ToArray();
 		}
@@ -497,7 +496,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			{
 				Log(logger, gcd.loginData, string.Format("{0}: ModifyTermin: {1} am {2} mit FRNR {3}",
 				((LoginDataProv)gcd.loginData).User, rowTermin.TEXT, rowTermin.DATUM, rowTermin.FRNR));
-				AdvowareDBHelper.ModifyTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, rowTermin);
+				RalmevoDBHelper.ModifyTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, rowTermin);
 			}
 
 			return null;
@@ -553,11 +552,11 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 			List<ParamAkte> lAkten = DBHelper2.GetAkten(gcd.ConnectionString, gcd.BetNr, wildcard
 				, ((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mitarbeiter, status);
-			if (logger.LogLevel <= eLogLevel.Debug)
+			if (logger.LogLevel <= eLogLevel.debug)
 			{
-				logger.Log($"Ergebnis der Aktensuche nach \"{wildcard}\"", eLogLevel.Debug);
+				logger.Log($"Ergebnis der Aktensuche nach \"{wildcard}\"", eLogLevel.debug);
 				string jsonResult = Newtonsoft.Json.JsonConvert.SerializeObject(lAkten);
-				logger.Log(jsonResult, eLogLevel.Debug);
+				logger.Log(jsonResult, eLogLevel.debug);
 			}
 
 			string strAkten = CsUtils.ToXml(lAkten);
@@ -652,7 +651,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 			int nFrNr = (int)oParams[0];
 			Log(logger, gcd.loginData, string.Format("{0}: FillTermin: mit FRNR {1}", ((LoginDataProv)gcd.loginData).User, nFrNr));
-			return new object[] { AdvowareDBHelper.FillTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, nFrNr) };
+			return new object[] { RalmevoDBHelper.FillTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, nFrNr) };
 		}
 
 		private object[] FillToDo(GenericCallData gcd, object[] oParams, ILogger logger)
@@ -1105,7 +1104,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 			Log(logger, gcd.loginData, string.Format("{0}: CreateFile: {1}", ((LoginDataProv)gcd.loginData).User, strFName));
 
-			string strDir = AdvowareDBHelper.GetHistoryDir(gcd.ConnectionString, nAkteNr, null, null
+			string strDir = RalmevoDBHelper.GetHistoryDir(gcd.ConnectionString, nAkteNr, null, null
 				, ((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -1);
 
 			if (string.IsNullOrEmpty(strDir))
@@ -1170,7 +1169,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 			Log(logger, gcd.loginData, string.Format("{0}: CreateFileGuid: {1} {2}", ((LoginDataProv)gcd.loginData).User, strFName, strDir2));
 
-			string strDir = AdvowareDBHelper.GetHistoryDir(gcd.ConnectionString, nAkteNr, null, null
+			string strDir = RalmevoDBHelper.GetHistoryDir(gcd.ConnectionString, nAkteNr, null, null
 				, ((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -1);
 
 			if (string.IsNullOrEmpty(strDir))
@@ -1404,7 +1403,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		{
 			public LoginData loginData { get; set; }
 			public int BetNr { get; set; }
-			public AdvowareProvider Provider { get; set; }
+			public RalmevoProvider Provider { get; set; }
 			public string ConnectionString { get; set; }
 		}
 	}

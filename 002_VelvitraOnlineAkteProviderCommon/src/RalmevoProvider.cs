@@ -153,7 +153,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         private void Log(string strMsg)
         {
             if (_logger != null)
-                _logger.Log(Database + " / " + strMsg, eLogLevel.Detail);
+                _logger.Log(Database + " / " + strMsg, eLogLevel.information);
         }
 
         /// <summary>

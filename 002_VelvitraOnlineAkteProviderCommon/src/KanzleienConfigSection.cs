@@ -1,0 +1,120 @@
+/*
+ * The "Kanzleien" section of the exe configuration: each Kanzlei with its settings as attributes
+ * (named as the properties) and its databases with their connection strings.
+ */
+using System.Collections;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+namespace Velvitra.OnlineAkte.ProviderCommon
+{
+    public class KanzleienConfigSection : ConfigurationSection
+    {
+        [ConfigurationProperty("", IsDefaultCollection = true)]
+        [ConfigurationCollection(typeof(KanzleiElement), AddItemName = "Kanzlei")]
+        public KanzleiDictionary Kanzleien { get { return (KanzleiDictionary)base[""]; } }
+    }
+
+    public abstract class NamedElement : ConfigurationElement
+    {
+        [ConfigurationProperty("Name", IsKey = true, IsRequired = true)]
+        public string Name { get { return P(); } set { P(value); } }
+
+        /// <summary>
+        /// Wert des Attributs mit dem Namen der Eigenschaft.
+        /// </summary>
+        protected string P([CallerMemberName] string strName = null) { return (string)this[strName]; }
+        protected void P(string strValue, [CallerMemberName] string strName = null) { this[strName] = strValue; }
+    }
+
+    /// <summary>
+    /// Elemente nach Namen; die Aufzählung liefert die Elemente, LINQ die Paare aus Name und Element.
+    /// </summary>
+    public class ElementDictionary<T> : ConfigurationElementCollection, IEnumerable<KeyValuePair<string, T>>
+        where T : NamedElement, new()
+    {
+        protected override ConfigurationElement CreateNewElement() { return new T(); }
+        protected override object GetElementKey(ConfigurationElement element) { return ((T)element).Name; }
+
+        /// <summary>
+        /// null für einen unbekannten Namen.
+        /// </summary>
+        public T this[string strName] { get { return (T)BaseGet(strName); } }
+        public IEnumerable<T> Values { get { return this.Cast<T>(); } }
+        public bool ContainsKey(string strName) { return BaseGet(strName) != null; }
+        public void Add(string strName, T element) { element.Name = strName; BaseAdd(element); }
+        public void Remove(string strName) { BaseRemove(strName); }
+
+        IEnumerator<KeyValuePair<string, T>> IEnumerable<KeyValuePair<string, T>>.GetEnumerator()
+        {
+            return Values.Select(e => new KeyValuePair<string, T>(e.Name, e)).GetEnumerator();
+        }
+    }
+
+    public class KanzleiDictionary : ElementDictionary<KanzleiElement> { }
+
+    public class DatabaseCollection : ElementDictionary<DatabaseElement> { }
+
+    public class DatabaseElement : NamedElement
+    {
+        public DatabaseElement() { }
+        public DatabaseElement(string strName, string strConnectionString)
+        {
+            Name = strName;
+            ConnectionString = strConnectionString;
+        }
+
+        [ConfigurationProperty("ConnectionString")]
+        public string ConnectionString { get { return P(); } set { P(value); } }
+    }
+
+    public class KanzleiElement : NamedElement, IKanzleiData
+    {
+        public KanzleiElement() { }
+        public KanzleiElement(string strName, string strPassword)
+        {
+            Name = strName;
+            Password = strPassword;
+        }
+
+        [ConfigurationProperty("Databases")]
+        [ConfigurationCollection(typeof(DatabaseElement), AddItemName = "Database")]
+        public DatabaseCollection Databases { get { return (DatabaseCollection)this["Databases"]; } }
+
+        public string GetProperty(string strName) { return (string)this[strName]; }
+        public void SetProperty(string strName, string strValue) { this[strName] = strValue; }
+
+        [ConfigurationProperty("Password")]
+        public string Password { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("EMailAddress")]
+        public string EMailAddress { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("EMailBcc")]
+        public string EMailBcc { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("EMailName")]
+        public string EMailName { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("EMailText")]
+        public string EMailText { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("EMailSubject")]
+        public string EMailSubject { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("EMailForUpload")]
+        public string EMailForUpload { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("LogMailsInHistory")]
+        public string LogMailsInHistory { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("LogMailErrorsInHistory")]
+        public string LogMailErrorsInHistory { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("LogDownloadsInHistory")]
+        public string LogDownloadsInHistory { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("UploadFileTypes")]
+        public string UploadFileTypes { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("showDoneEventsOnSmartphone")]
+        public string showDoneEventsOnSmartphone { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("showDoneTasksOnSmartphone")]
+        public string showDoneTasksOnSmartphone { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("showPoolTasksOnSmartphone")]
+        public string showPoolTasksOnSmartphone { get { return P(); } set { P(value); } }
+        [ConfigurationProperty("showExtraDataInTasksOnSmartphone")]
+        public string showExtraDataInTasksOnSmartphone { get { return P(); } set { P(value); } }
+    }
+}
