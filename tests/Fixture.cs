@@ -4,6 +4,8 @@ using AdvoNetCommon;
 using Velvitra.Ext.Data;
 using Velvitra.OnlineAkte.ProviderCommon;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
   /// <summary>
@@ -24,7 +26,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// A provider of Kanzlei "Kanzlei" on a database with staff anna (MANR 1), client mueller
+    /// A provider of Kanzlei "Kanzlei" on its database "kanzlei" with staff anna (MANR 1, AB), ben (CD), client mueller
     /// (BETNR 10) in Akte 1 of two, lawyer ra (BETNR 11) and the Akten's files under Dir/akten.
     /// </summary>
     public RalmevoProvider Provider(string strKanzlei = "Kanzlei")
@@ -32,11 +34,12 @@ namespace Tests
       ProviderConfiguration.Instance.Load();
       if (!_bSeeded)
         Exec("insert into SYSTEMVAR values ('Historie', 1, :1);"
-        + "insert into MITARBEITER values (1, 'AB', 'Anna Berg', 'anna', 'pw');"
+        + "insert into MITARBEITER values (1, 'AB', 'Anna Berg', 'anna', 'pw'), (2, 'CD', 'Ben Dorn', 'ben', 'pw');"
         + "insert into BET (BETNR, ANREDE, VORNAME, NAME, EMAIL, BENUTZER, PASSWORT) values (10, 'Herr', 'Max', 'Müller', 'm@example.org', 'mueller', 'pw'), (11, 'Herr', null, 'Ra Rech', null, 'ra', 'pw');"
         + "insert into AKTEN (NR, AZ, RUBRUM) values (1, '1/26', 'Müller ./. Schmidt'), (2, '2/26', 'Meier ./. Kunz');"
         + "insert into AKTEBET (AKTE, BETNR, ROLLE, BETREFF) values (1, 10, 'Mandant', 'Kauf'), (1, 11, 'Anwalt', null)", Path.Combine(Dir, "akten"));
       _bSeeded = true;
+      ProviderConfiguration.Instance.Kanzleien[strKanzlei].Databases.Add("kanzlei", new DatabaseElement("kanzlei", Conn));
       return new RalmevoProvider(strKanzlei, "kanzlei", Conn, "kpw");
     }
 
@@ -63,6 +66,20 @@ namespace Tests
     public void Dispose()
     {
       try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+  }
+}
+
+namespace Tests
+{
+  public static class ProviderExtensions
+  {
+    /// <summary>
+    /// The portal's object form of CallFunction, whatever the arguments' types.
+    /// </summary>
+    public static object[] Call(this Velvitra.OnlineAkte.ProviderCommon.RalmevoProvider p, AdvoNetCommon.LoginDataProv l, string strFunc, params object[] args)
+    {
+      return p.CallFunction(l, strFunc, args);
     }
   }
 }

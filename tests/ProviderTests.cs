@@ -152,7 +152,7 @@ namespace Tests
       using (Db db = new Db())
       {
         RalmevoProvider p = db.Provider();
-        db.Exec("insert into TERMINE (FRNR, AKTE, DATUM, TEXT) values (1, 1, '2026-03-01 10:00:00', 'Verhandlung'), (2, 2, '2026-03-02 10:00:00', 'Fremd')");
+        db.Exec("insert into TERMINE (FRNR, NR, DATUM, TEXT) values (1, 1, '2026-03-01 10:00:00', 'Verhandlung'), (2, 2, '2026-03-02 10:00:00', 'Fremd')");
         DateTime von = new DateTime(2026, 3, 1), bis = new DateTime(2026, 3, 31);
         Assert.Equal(2, p.GetTermine(Staff, von, bis, 0).Rows.Count);
         Assert.Equal("Verhandlung", p.GetTermine(Client, von, bis, 0).Single().TEXT);

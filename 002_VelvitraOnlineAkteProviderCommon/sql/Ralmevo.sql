@@ -1,7 +1,8 @@
 -- Schema of a Kanzlei database (SQLite): only the tables and columns the provider reads or writes.
 -- sqlite3 kanzlei.db < Ralmevo.sql
 create table ANREDE (ANREDE varchar primary key, BANREDE varchar);
--- settings of the database: ('Version', 1) its version, e.g. 3.1; ('Historie', 1) the folder of the Akten's files
+-- settings of the database: ('Version', 1) its version, e.g. 3.1; ('Historie', 1) the folder of the Akten's files;
+-- ('Termindauer', 1) an appointment's length in minutes
 create table SYSTEMVAR (BEREICH varchar, NR integer, WERT varchar, primary key (BEREICH, NR));
 -- staff; they log in with BENUTZER and PASSWORT
 create table MITARBEITER (MANR integer primary key, KUERZEL varchar, NAME varchar, BENUTZER varchar, PASSWORT varchar);
@@ -16,8 +17,19 @@ create table AKTEBET (AKTE integer, BETNR integer, ROLLE varchar, STELLUNG varch
 -- ONLINE = 1: a client sees the entry
 create table HISTORY (HNR integer primary key, AKTE integer, BETNR integer, DATUM datetime, BENUTZER varchar, ART varchar,
   TEXT varchar, DATEI varchar, QUELLE varchar, POSTEINGANG integer, POSTEINGANGSB integer, ONLINE integer);
-create table TERMINE (FRNR integer primary key, AKTE integer, DATUM datetime, DATUMBIS datetime, TEXT varchar, ORT varchar,
-  ANWALT varchar);
+-- appointments of the Akte NR, by the columns of ParamTermin (spans in ticks; ANWALT: the staff's KUERZEL, empty for all);
+-- ERLEDIGT, DAUERTERMIN ... 0 or 1
+create table TERMINE (FRNR integer primary key, NR integer, DATUM datetime, UHRZEITBIS integer, DATUMBIS datetime, TEXT varchar,
+  NOTIZ varchar, ORT varchar, RAUM varchar, ERINNERUNG integer, ERINNERUNGSDAUER integer, VORBEREITUNGSDAUER integer,
+  FAHRZEIT integer, PLZ varchar, STRASSE varchar, ERINNERUNGSDATUM datetime, DAUERTERMIN integer, ABWESENHEIT integer, SB varchar,
+  ANWALT varchar, VORTERMIN integer, ERNEUTERINNERN integer, ZULETZTGEAENDERTAM datetime, ZULETZTGEAENDERTVON varchar,
+  OPTIONALATTENDEES varchar, TURNUS integer, TURNUSART integer, ERLEDIGT integer, ERLEDIGTAM datetime, GELOESCHT integer,
+  ORTFAHRZEIT varchar, FAHRTANZEIGEN integer, PRIVAT integer, URLAUBSART integer, URLAUBSTAGE decimal);
+-- to-dos of the Akte NR, by the columns of ParamFrist (SB: the staff's KUERZEL, empty for the pool; ERLEDIGT 'J' when done)
+create table FRISTEN (FRNR integer primary key, NR integer, DATUMBEGINN datetime, ART varchar, TEXT varchar, ERLEDIGT varchar,
+  STATUS varchar, KUERZEL varchar, SB varchar, VORFRIST datetime, NOTFRIST varchar, ADRESSAT integer, MASTER integer,
+  ERLEDIGT_DATUM datetime, PRIVAT varchar, ARTNR integer, KZ integer, PRIORITAET varchar, DATUM datetime, DAUER integer,
+  NOTIZEN varchar, HNR integer, GESPRAECHSPARTNER varchar, RUFNUMMER varchar, ZULETZTGEAENDERTAM datetime, ERINNERUNGSDATUM datetime);
 create table FORDERUNGEN (NR integer primary key, AKTE integer, TEXT varchar, RECHNUNGSNR varchar, BETRAG decimal,
   DATUM datetime, ART integer, ZINS decimal, ZINSBEGINN datetime);
 create table BUCHUNGEN (NR integer primary key, AKTE integer, BUCHUNGSDATUM datetime, TEXT varchar, BETRAG decimal,

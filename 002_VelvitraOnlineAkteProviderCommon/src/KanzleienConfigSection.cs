@@ -20,13 +20,13 @@ namespace Velvitra.OnlineAkte.ProviderCommon
     public abstract class NamedElement : ConfigurationElement
     {
         [ConfigurationProperty("Name", IsKey = true, IsRequired = true)]
-        public string Name { get { return P(); } set { P(value); } }
+        public string Name { get { return Attr(); } set { SetAttr(value); } }
 
         /// <summary>
         /// Wert des Attributs mit dem Namen der Eigenschaft.
         /// </summary>
-        protected string P([CallerMemberName] string strName = null) { return (string)this[strName]; }
-        protected void P(string strValue, [CallerMemberName] string strName = null) { this[strName] = strValue; }
+        protected string Attr([CallerMemberName] string strName = null) { return (string)this[strName]; }
+        protected void SetAttr(string strValue, [CallerMemberName] string strName = null) { this[strName] = strValue; }
     }
 
     /// <summary>
@@ -67,7 +67,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         }
 
         [ConfigurationProperty("ConnectionString")]
-        public string ConnectionString { get { return P(); } set { P(value); } }
+        public string ConnectionString { get { return Attr(); } set { SetAttr(value); } }
     }
 
     public class KanzleiElement : NamedElement, IKanzleiData
@@ -87,34 +87,34 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         public void SetProperty(string strName, string strValue) { this[strName] = strValue; }
 
         [ConfigurationProperty("Password")]
-        public string Password { get { return P(); } set { P(value); } }
+        public string Password { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("EMailAddress")]
-        public string EMailAddress { get { return P(); } set { P(value); } }
+        public string EMailAddress { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("EMailBcc")]
-        public string EMailBcc { get { return P(); } set { P(value); } }
+        public string EMailBcc { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("EMailName")]
-        public string EMailName { get { return P(); } set { P(value); } }
+        public string EMailName { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("EMailText")]
-        public string EMailText { get { return P(); } set { P(value); } }
+        public string EMailText { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("EMailSubject")]
-        public string EMailSubject { get { return P(); } set { P(value); } }
+        public string EMailSubject { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("EMailForUpload")]
-        public string EMailForUpload { get { return P(); } set { P(value); } }
+        public string EMailForUpload { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("LogMailsInHistory")]
-        public string LogMailsInHistory { get { return P(); } set { P(value); } }
+        public string LogMailsInHistory { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("LogMailErrorsInHistory")]
-        public string LogMailErrorsInHistory { get { return P(); } set { P(value); } }
+        public string LogMailErrorsInHistory { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("LogDownloadsInHistory")]
-        public string LogDownloadsInHistory { get { return P(); } set { P(value); } }
+        public string LogDownloadsInHistory { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("UploadFileTypes")]
-        public string UploadFileTypes { get { return P(); } set { P(value); } }
+        public string UploadFileTypes { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("showDoneEventsOnSmartphone")]
-        public string showDoneEventsOnSmartphone { get { return P(); } set { P(value); } }
+        public string showDoneEventsOnSmartphone { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("showDoneTasksOnSmartphone")]
-        public string showDoneTasksOnSmartphone { get { return P(); } set { P(value); } }
+        public string showDoneTasksOnSmartphone { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("showPoolTasksOnSmartphone")]
-        public string showPoolTasksOnSmartphone { get { return P(); } set { P(value); } }
+        public string showPoolTasksOnSmartphone { get { return Attr(); } set { SetAttr(value); } }
         [ConfigurationProperty("showExtraDataInTasksOnSmartphone")]
-        public string showExtraDataInTasksOnSmartphone { get { return P(); } set { P(value); } }
+        public string showExtraDataInTasksOnSmartphone { get { return Attr(); } set { SetAttr(value); } }
     }
 }

@@ -211,8 +211,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         {
             bool bAlle = loginData.LoginType == LoginDataProv.eLoginType.Mitarbeiter || loginData.LoginType == LoginDataProv.eLoginType.OnlineAkte
                 || loginData.LoginType == LoginDataProv.eLoginType.OnlineAkteVollzug;
-            return Fill(strCs, new TERMINEDataTable(), "select FRNR, AKTE, DATUM, DATUMBIS, TEXT, ORT, ANWALT from TERMINE where DATUM >= :1 and DATUM <= :2 "
-                + "and (:3 <= 0 or AKTE=:3) and (:4 = -10 or AKTE in (select AKTE from AKTEBET where BETNR=:4)) order by DATUM",
+            return Fill(strCs, new TERMINEDataTable(), "select FRNR, NR as AKTE, DATUM, DATUMBIS, TEXT, ORT, ANWALT from TERMINE where DATUM >= :1 and DATUM <= :2 "
+                + "and (:3 <= 0 or NR=:3) and (:4 = -10 or NR in (select AKTE from AKTEBET where BETNR=:4)) order by DATUM",
                 dtStart, dtEnd, nAkte, bAlle ? -10 : nBetNr);
         }
 
@@ -221,19 +221,24 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             Exec(strCs, "delete from TERMINE where FRNR=:1", nTermin);
         }
 
+        /// <summary>
+        /// Legt den Termin der Zeile an und gibt seine FRNR zurück.
+        /// </summary>
         public static int AddTermin(string strCs, int nBetNr, LoginDataProv loginData, TERMINERow row)
         {
-            throw new NotImplementedException("issue 4");
+            return Insert(strCs, "insert into TERMINE (NR, DATUM, DATUMBIS, TEXT, ORT, ANWALT, ZULETZTGEAENDERTAM, ZULETZTGEAENDERTVON) values (:1, :2, :3, :4, :5, :6, :7, :8)",
+                row.AKTE, row.DATUM, row.DATUMBIS, row.TEXT, row.ORT, row.ANWALT, DateTime.Now, loginData.User);
         }
 
         public static void ModifyTermin(string strCs, int nBetNr, LoginDataProv loginData, TERMINERow row)
         {
-            throw new NotImplementedException("issue 4");
+            Exec(strCs, "update TERMINE set NR=:1, DATUM=:2, DATUMBIS=:3, TEXT=:4, ORT=:5, ANWALT=:6, ZULETZTGEAENDERTAM=:7, ZULETZTGEAENDERTVON=:8 where FRNR=:9",
+                row.AKTE, row.DATUM, row.DATUMBIS, row.TEXT, row.ORT, row.ANWALT, DateTime.Now, loginData.User, row.FRNR);
         }
 
         public static TERMINEDataTable FillTermin(string strCs, int nBetNr, LoginDataProv loginData, int nFrNr)
         {
-            throw new NotImplementedException("issue 4");
+            return Fill(strCs, new TERMINEDataTable(), "select FRNR, NR as AKTE, DATUM, DATUMBIS, TEXT, ORT, ANWALT from TERMINE where FRNR=:1", nFrNr);
         }
 
         /// <summary>
