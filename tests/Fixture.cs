@@ -40,7 +40,7 @@ namespace Tests
         + "insert into AKTEBET (AKTE, BETNR, ROLLE, BETREFF) values (1, 10, 'Mandant', 'Kauf'), (1, 11, 'Anwalt', null)", Path.Combine(Dir, "akten"));
       _bSeeded = true;
       ProviderConfiguration.Instance.Kanzleien[strKanzlei].Databases.Add("kanzlei", new DatabaseElement("kanzlei", Conn));
-      return new RalmevoProvider(strKanzlei, "kanzlei", Conn, "kpw");
+      return new RalmevoProvider(strKanzlei, "kanzlei", Conn, "kpw") { Logger = new TestLogger() };
     }
 
     public static LoginDataProv Login(string strUser, LoginDataProv.eLoginType t = LoginDataProv.eLoginType.Mandant, string strPassword = "pw")
@@ -72,6 +72,14 @@ namespace Tests
 
 namespace Tests
 {
+  public class TestLogger : Velvitra.OnlineAkte.ProviderCommon.ILogger
+  {
+    public readonly System.Collections.Generic.List<string> Lines = new System.Collections.Generic.List<string>();
+    public Velvitra.OnlineAkte.ProviderCommon.eLogLevel LogLevel { get; set; }
+    public void Log(string strMsg, Velvitra.OnlineAkte.ProviderCommon.eLogLevel ll) { Lines.Add(ll + " " + strMsg); }
+    public void Log(Exception ex, string strMsg, Velvitra.OnlineAkte.ProviderCommon.eLogLevel ll) { Log(strMsg + " " + ex.Message, ll); }
+  }
+
   public static class ProviderExtensions
   {
     /// <summary>

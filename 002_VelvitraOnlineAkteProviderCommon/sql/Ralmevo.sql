@@ -6,17 +6,31 @@ create table ANREDE (ANREDE varchar primary key, BANREDE varchar);
 create table SYSTEMVAR (BEREICH varchar, NR integer, WERT varchar, primary key (BEREICH, NR));
 -- staff; they log in with BENUTZER and PASSWORT
 create table MITARBEITER (MANR integer primary key, KUERZEL varchar, NAME varchar, BENUTZER varchar, PASSWORT varchar);
--- parties (clients, opponents, lawyers ...); BENUTZER and PASSWORT are their online login
-create table BET (BETNR integer primary key, ANREDE varchar, TITEL varchar, VORNAME varchar, NAME varchar, ZUSATZ varchar,
-  STRASSE varchar, PLZ varchar, ORT varchar, LAND varchar, RECHTSFORM varchar, GEBDAT datetime, TELEFON varchar,
-  TELEFAX varchar, EMAIL varchar, BANREDE varchar, KUNDENNR varchar, BENUTZER varchar, PASSWORT varchar);
+-- parties (clients, opponents, lawyers ...) by the columns of ParamBet2 and of CreateMandant's values;
+-- BENUTZER and PASSWORT are their online login
+create table BET (BETNR integer primary key, ART varchar, ANREDE varchar, TITEL varchar, VORNAME varchar, NAME varchar,
+  NAME2 varchar, ZUSATZ varchar, STRASSE varchar, PLZ varchar, ORT varchar, LAND varchar, RECHTSFORM varchar, GEBDAT datetime,
+  TELEFON varchar, TELGESCH varchar, TELEFAX varchar, FAXPRIVAT varchar, MOBIL varchar, EMAIL varchar, INTERNET varchar,
+  ANSPRECHP varchar, FREMDSCHNR varchar, ABTEILUNG varchar, POSTFACH varchar, PLZPOSTFACH varchar, VORLAGENID varchar,
+  TABBUCHKREIS varchar, NOTIZ varchar, STRHNRZUSATZORG varchar, PLZORTZUSATZORG varchar, STRHNRZUSATZLAND varchar,
+  PLZORTZUSATZLAND varchar, ZUSATZFELD1ORG varchar, ZUSATZFELD2ORG varchar, ZUSATZFELD1LAND varchar, ZUSATZFELD2LAND varchar,
+  ANSCHRIFT varchar, BANREDE varchar, BETREFF varchar, BETREFF2 varchar, BETREFF3 varchar, KUNDENNR varchar,
+  BENUTZER varchar, PASSWORT varchar);
+-- NR: the Aktenzaehler; ABGELEGT set once the Akte is filed
 create table AKTEN (NR integer primary key, AZ varchar, RUBRUM varchar, WEGEN varchar, REFERAT varchar, ANGELEGT datetime,
-  SB varchar, NOTIZEN varchar, VSTAB varchar);
+  SB varchar, NOTIZEN varchar, VSTAB varchar, WERT decimal, ABLAGE integer, ABGELEGT datetime, STATUS integer,
+  MANDANTENREF varchar, GEGNERREF varchar, GEGENSV varchar, DIKTATKUERZEL varchar, ANLKUERZEL varchar, BEARBUSER varchar,
+  HANKUERZ varchar, HANVOLL varchar, BETEILIGT varchar, BEREICH varchar, BEREICH2 varchar, VERKUENDUNG datetime,
+  TYPKZAHLUNG varchar, TYPKFORDERUNG varchar, VERFAHREN varchar, DETAILERG varchar, VOLLMACHTWG varchar, RECHTSGEBIET decimal);
 -- the parties of an Akte by ROLLE (Mandant, Gegner, GesVertreter of the party VERTRITT ...)
-create table AKTEBET (AKTE integer, BETNR integer, ROLLE varchar, STELLUNG varchar, BETREFF varchar, VERTRITT integer);
+create table AKTEBET (AKTE integer, BETNR integer, ROLLE varchar, STELLUNG varchar, BETREFF varchar, BETREFF2 varchar,
+  BETREFF3 varchar, VERTRITT integer, BEREICH varchar, VOLLMACHT varchar, ANTEIL decimal, NOTIZ varchar);
+-- rights of staff (MANR) and of clients (BETNR)
+create table RECHTE (MANR integer, BETNR integer, RECHT varchar);
 -- ONLINE = 1: a client sees the entry
 create table HISTORY (HNR integer primary key, AKTE integer, BETNR integer, DATUM datetime, BENUTZER varchar, ART varchar,
-  TEXT varchar, DATEI varchar, QUELLE varchar, POSTEINGANG integer, POSTEINGANGSB integer, ONLINE integer);
+  TEXT varchar, DATEI varchar, QUELLE varchar, POSTEINGANG integer, POSTEINGANGSB integer, ONLINE integer, GELESEN datetime,
+  MODIFIED datetime);
 -- appointments of the Akte NR, by the columns of ParamTermin (spans in ticks; ANWALT: the staff's KUERZEL, empty for all);
 -- ERLEDIGT, DAUERTERMIN ... 0 or 1
 create table TERMINE (FRNR integer primary key, NR integer, DATUM datetime, UHRZEITBIS integer, DATUMBIS datetime, TEXT varchar,
@@ -33,4 +47,4 @@ create table FRISTEN (FRNR integer primary key, NR integer, DATUMBEGINN datetime
 create table FORDERUNGEN (NR integer primary key, AKTE integer, TEXT varchar, RECHNUNGSNR varchar, BETRAG decimal,
   DATUM datetime, ART integer, ZINS decimal, ZINSBEGINN datetime);
 create table BUCHUNGEN (NR integer primary key, AKTE integer, BUCHUNGSDATUM datetime, TEXT varchar, BETRAG decimal,
-  UMSATZSTEUERBETRAG decimal);
+  UMSATZSTEUERBETRAG decimal, UMSATZSTEUERSATZ decimal, BGB367 integer, FKNR integer, EINGANGSDATUM datetime, SKONTO varchar);

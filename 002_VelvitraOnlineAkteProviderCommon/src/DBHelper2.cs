@@ -40,8 +40,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         #region Param*-Objekte
         private static PropertyInfo Prop(Type t, string strColumn)
         {
-            PropertyInfo pi = t.GetProperty(strColumn, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-            return (pi != null && pi.CanWrite) ? pi : null;
+            return t.GetProperty(strColumn, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
         }
 
         /// <summary>
@@ -58,7 +57,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
                     for (int i = 0; i < r.FieldCount; i++)
                     {
                         PropertyInfo pi = Prop(typeof(T), r.GetName(i));
-                        if (pi == null || r.IsDBNull(i))
+                        if (pi == null || !pi.CanWrite || r.IsDBNull(i))
                             continue;
                         Type t = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
                         object v = r.GetValue(i);
@@ -79,17 +78,23 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
         /// <summary>
         /// Schreibt die Eigenschaften von o in die gleichnamigen Spalten der Tabelle: mit nKey in die Zeile mit diesem
-        /// Schlüssel (erste Spalte), sonst in eine neue Zeile, deren Schlüssel zurückgegeben wird.
+        /// Primärschlüssel, sonst in eine neue Zeile, deren Schlüssel zurückgegeben wird.
         /// </summary>
         internal static int Save(SqlBaseEnv env, string strTable, object o, int? nKey = null)
         {
             List<string> lCols = new List<string>();
+            string strKey = null;
             using (IDataReader r = env.InitCmd("pragma table_info(" + strTable + ")").ExecReader())
                 while (r.Read())
-                    lCols.Add((string)r["name"]);
+                {
+                    if (Convert.ToInt32(r["pk"]) == 1)
+                        strKey = (string)r["name"];
+                    else
+                        lCols.Add((string)r["name"]);
+                }
             List<string> lNames = new List<string>();
             List<object> lValues = new List<object>();
-            foreach (string strCol in lCols.Skip(1))
+            foreach (string strCol in lCols)
             {
                 PropertyInfo pi = Prop(o.GetType(), strCol);
                 if (pi == null)
@@ -102,7 +107,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             {
                 lValues.Add(nKey.Value);
                 env.InitCmd("update " + strTable + " set " + string.Join(", ", lNames.Select((n, i) => n + "=:" + (i + 1)))
-                    + " where " + lCols[0] + "=:" + lValues.Count, lValues.ToArray()).ExecNonQuery();
+                    + " where " + strKey + "=:" + lValues.Count, lValues.ToArray()).ExecNonQuery();
                 return nKey.Value;
             }
             return RalmevoDBHelper.Insert(env, "insert into " + strTable + " (" + string.Join(", ", lNames) + ") values ("
@@ -246,28 +251,185 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         }
         #endregion
 
-        public static List<ParamAkte> GetAkten(string strCs, int nBetNr, string strWildcard, bool bMitarbeiter, eAktenStatus status) { throw new NotImplementedException("issue 5"); }
-        public static string[] GetRechte(string strCs, int nMaNr) { throw new NotImplementedException("issue 5"); }
-        public static string[] GetMandantenRechte(string strCs, int nBetNr) { throw new NotImplementedException("issue 5"); }
-        public static ParamBet GetBet(string strCs, LoginData loginData, int nBetNr) { throw new NotImplementedException("issue 5"); }
-        public static ParamBet2 GetBet2(string strCs, LoginData loginData, int nBetNr) { throw new NotImplementedException("issue 5"); }
+        #region Akten, Beteiligte, Historie
+        /// <summary>
+        /// Akten, deren Az oder Rubrum zum Suchmuster (* beliebig) passt; Mitarbeiter sehen alle, sonst nur die eigenen.
+        /// </summary>
+        public static List<ParamAkte> GetAkten(string strCs, int nBetNr, string strWildcard, bool bMitarbeiter, eAktenStatus status)
+        {
+            string strLike = (string.IsNullOrEmpty(strWildcard) ? "*" : strWildcard).Replace('*', '%');
+            return Read<ParamAkte>(strCs, "select NR as ID, AZ, RUBRUM, WEGEN, REFERAT, ANGELEGT, WERT, SB, NOTIZEN, ABLAGE, ABGELEGT from AKTEN "
+                + "where (AZ like :1 or RUBRUM like :1) and (:2 = 1 or NR in (select AKTE from AKTEBET where BETNR=:3)) "
+                + "and (:4 = 0 or (:4 = 1 and ABGELEGT is null) or (:4 = 2 and ABGELEGT is not null)) order by NR",
+                strLike, bMitarbeiter ? 1 : 0, nBetNr, (int)status);
+        }
+
+        private static string[] Rechte(string strCs, string strSql, int nNr)
+        {
+            string[] ar = Read<ParamMitarbeiter>(strCs, strSql, nNr).Select(m => m.Name).ToArray();
+            return ar.Length > 0 ? ar : null;
+        }
+
+        /// <summary>
+        /// Die Rechte eines Mitarbeiters oder null.
+        /// </summary>
+        public static string[] GetRechte(string strCs, int nMaNr)
+        {
+            return Rechte(strCs, "select RECHT as NAME from RECHTE where MANR=:1 order by RECHT", nMaNr);
+        }
+
+        public static string[] GetMandantenRechte(string strCs, int nBetNr)
+        {
+            return Rechte(strCs, "select RECHT as NAME from RECHTE where BETNR=:1 order by RECHT", nBetNr);
+        }
+
+        private const string _strBet = "select *, TELEFON as TELPRIVAT, TELEFAX as FAXGESCH from BET where BETNR=:1";
+
+        public static ParamBet GetBet(string strCs, LoginData loginData, int nBetNr)
+        {
+            return Read<ParamBet>(strCs, _strBet, nBetNr).FirstOrDefault();
+        }
+
+        public static ParamBet2 GetBet2(string strCs, LoginData loginData, int nBetNr)
+        {
+            return Read<ParamBet2>(strCs, _strBet, nBetNr).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Legt einen Beteiligten an; Anschrift und Briefanrede werden aus Anrede, Titel und Name gebildet.
+        /// </summary>
         public static int AddBeteiligter(LoginData loginData, string strMandant, string strAnrede, string strTelefon, string strTelefonGesch, string strTelefax,
             string strTelefaxPriv, string strAnsprechP, string strMobil, string strEmail, string strHomepage, string strFremdschNr, string strAbteilung,
             string strName2, string strTitel, string strPostfach, string strPlzPostfach, string strVorlagenId, string strTabBuchKreis, string strNotiz,
             string strStrHnrZusatzOrg, string strPlzOrtZusatzOrg, string strStrHnrZusatzLand, string strPlzOrtZusatzLand, string strZusatzfeld1Org,
-            string strZusatzfeld2Org, string strZusatzfeld1Land, string strZusatzfeld2Land, string s27, string s28, string s29, string s30, DateTime? dt31, short? w32) { throw new NotImplementedException("issue 5"); }
-        public static void AssignAddressToAkte(LoginData loginData, int nAkte, int nBetNr, int? n2, short w3, string s4, string s5, string s6, string s7) { throw new NotImplementedException("issue 5"); }
+            string strZusatzfeld2Org, string strZusatzfeld1Land, string strZusatzfeld2Land, string strVorname, string strStrasse, string strPlz, string strOrt,
+            DateTime? dtGebDat, short? wArt)
+        {
+            using (SqlBaseEnv env = new SqlBaseEnv(Cs(loginData)))
+            {
+                int nBetNr = Save(env, "BET", new
+                {
+                    Name = strMandant, Anrede = strAnrede, Telefon = strTelefon, TelGesch = strTelefonGesch, Telefax = strTelefax, FaxPrivat = strTelefaxPriv,
+                    AnsprechP = strAnsprechP, Mobil = strMobil, Email = strEmail, Internet = strHomepage, FremdschNr = strFremdschNr, Abteilung = strAbteilung,
+                    Name2 = strName2, Titel = strTitel, Postfach = strPostfach, PlzPostfach = strPlzPostfach, VorlagenId = strVorlagenId,
+                    TabBuchKreis = strTabBuchKreis, Notiz = strNotiz, StrHnrZusatzOrg = strStrHnrZusatzOrg, PlzOrtZusatzOrg = strPlzOrtZusatzOrg,
+                    StrHnrZusatzLand = strStrHnrZusatzLand, PlzOrtZusatzLand = strPlzOrtZusatzLand, Zusatzfeld1Org = strZusatzfeld1Org,
+                    Zusatzfeld2Org = strZusatzfeld2Org, Zusatzfeld1Land = strZusatzfeld1Land, Zusatzfeld2Land = strZusatzfeld2Land,
+                    Vorname = strVorname, Strasse = strStrasse, Plz = strPlz, Ort = strOrt, GebDat = dtGebDat, Art = wArt,
+                    Anschrift = Utils.MakeAnschrift(strAnrede, strVorname, strMandant, strTitel, strName2, strStrasse, strPlz, strOrt),
+                    BAnrede = Utils.MakeBriefAnrede(env, strAnrede, strTitel, strMandant, null)
+                });
+                env.Commit();
+                return nBetNr;
+            }
+        }
+
+        /// <summary>
+        /// Ordnet einen Beteiligten mit seiner Rolle einer Akte zu.
+        /// </summary>
+        public static void AssignAddressToAkte(LoginData loginData, int nAkte, int nBetNr, int? nVertritt, short wRolle, string strStellung,
+            string strBetreff, string strBetreff2, string strBetreff3)
+        {
+            Save(Cs(loginData), "AKTEBET", new
+            {
+                Akte = nAkte, BetNr = nBetNr, Vertritt = nVertritt, Rolle = wRolle, Stellung = strStellung,
+                Betreff = strBetreff, Betreff2 = strBetreff2, Betreff3 = strBetreff3
+            });
+        }
+
+        /// <summary>
+        /// Legt eine Akte mit dem Gegner (außer -1) an und gibt den Aktenzähler zurück, in nOut die Aktennummer aus dem Az.
+        /// </summary>
         public static int AddAkteWithMandantAndGegner(LoginData loginData, int nGegnerBetNr, string strAkte, string strMandantenRef, string strGegnerRef,
             string strGegenSV, string strBemerkung, short? wStatus, string strAblage, string strDiktatKuerzel, string strAnlKuerzel, string strBearbUser,
-            string strSachbearbVoll, string strHAnKuerz, string strHAnVoll, string strBeteiligt, string strBereich, string s16, DateTime? dtVerkuendung,
-            string strTypKZahlung, string strTypKForderung, string strVerfahren, string strDetailErg, string strVollmachtWg, decimal? dRechtsgebiet, out int nOut) { throw new NotImplementedException("issue 5"); }
+            string strSachbearbVoll, string strHAnKuerz, string strHAnVoll, string strBeteiligt, string strBereich, string strBereich2, DateTime? dtVerkuendung,
+            string strTypKZahlung, string strTypKForderung, string strVerfahren, string strDetailErg, string strVollmachtWg, decimal? dRechtsgebiet, out int nOut)
+        {
+            using (SqlBaseEnv env = new SqlBaseEnv(Cs(loginData)))
+            {
+                int nAkte = Save(env, "AKTEN", new
+                {
+                    Angelegt = DateTime.Now, MandantenRef = strMandantenRef, GegnerRef = strGegnerRef, GegenSV = strGegenSV, Notizen = strBemerkung,
+                    Status = wStatus, Ablage = strAblage, DiktatKuerzel = strDiktatKuerzel, AnlKuerzel = strAnlKuerzel, BearbUser = strBearbUser,
+                    SB = strSachbearbVoll, HAnKuerz = strHAnKuerz, HAnVoll = strHAnVoll, Beteiligt = strBeteiligt, Bereich = strBereich,
+                    Bereich2 = strBereich2, Verkuendung = dtVerkuendung, TypKZahlung = strTypKZahlung, TypKForderung = strTypKForderung,
+                    Verfahren = strVerfahren, DetailErg = strDetailErg, VollmachtWg = strVollmachtWg, Rechtsgebiet = dRechtsgebiet
+                });
+                string strAz = strAkte ?? string.Format("{0}/{1:yy}", nAkte, DateTime.Now);
+                env.InitCmd("update AKTEN set AZ=:1, RUBRUM=(select NAME from BET where BETNR=:2) where NR=:3", strAz, nGegnerBetNr, nAkte).ExecNonQuery();
+                if (nGegnerBetNr != -1)
+                    env.InitCmd("insert into AKTEBET (AKTE, BETNR, ROLLE, BETREFF) values (:1, :2, 'Gegner', :3)", nAkte, nGegnerBetNr, strGegnerRef).ExecNonQuery();
+                env.Commit();
+                int.TryParse(strAz.Split('/')[0], out nOut);
+                return nAkte;
+            }
+        }
+
+        /// <summary>
+        /// Fügt der Akte den Mandanten hinzu, setzt das Kurzrubrum, wenn es angegeben ist, und gibt die BetNr des Mandanten zurück.
+        /// </summary>
         public static int AddAkteMandantGegner(LoginData loginData, int nAkteNr, int nMandantBetNr, string strMandantenRef, string strGegnerRef,
-            string strBemerkung, string strBereich, string strVollmacht, short? wMandantrolle, decimal? dAnteil, string strKurzrubrum) { throw new NotImplementedException("issue 5"); }
-        public static int AddBuchung(string strCs, ParamBuchung buchung) { throw new NotImplementedException("issue 5"); }
-        public static List<ParamHistory> GetHistory(string strCs, int nAkte, int nBetNr) { throw new NotImplementedException("issue 5"); }
-        public static List<ParamEingangspost> GetEingangspost(string strCs, int nMaNr) { throw new NotImplementedException("issue 5"); }
-        public static List<ParamUnreadHistory> GetUnreadHistory(string strCs, int nBetNr) { throw new NotImplementedException("issue 5"); }
-        public static bool HistoryEntryRead(string strCs, int nAkte, int nHNr, string strPath) { throw new NotImplementedException("issue 5"); }
+            string strBemerkung, string strBereich, string strVollmacht, short? wMandantrolle, decimal? dAnteil, string strKurzrubrum)
+        {
+            using (SqlBaseEnv env = new SqlBaseEnv(Cs(loginData)))
+            {
+                Save(env, "AKTEBET", new
+                {
+                    Akte = nAkteNr, BetNr = nMandantBetNr, Rolle = wMandantrolle.HasValue ? wMandantrolle.ToString() : "Mandant", Betreff = strMandantenRef,
+                    Notiz = strBemerkung, Bereich = strBereich, Vollmacht = strVollmacht, Anteil = dAnteil
+                });
+                env.InitCmd("update AKTEN set RUBRUM=coalesce(:1, RUBRUM), MANDANTENREF=coalesce(:2, MANDANTENREF), GEGNERREF=coalesce(:3, GEGNERREF) where NR=:4",
+                    strKurzrubrum, strMandantenRef, strGegnerRef, nAkteNr).ExecNonQuery();
+                env.Commit();
+                return nMandantBetNr;
+            }
+        }
+
+        public static int AddBuchung(string strCs, ParamBuchung buchung)
+        {
+            if (RalmevoDBHelper.Scalar(strCs, "select NR from AKTEN where NR=:1", buchung.Akte) == null)
+                throw new AdvoNetException(string.Format("Die Akte {0} wurde nicht gefunden.", buchung.Akte));
+            return Save(strCs, "BUCHUNGEN", buchung);
+        }
+
+        private const string _strHistory = "select H.HNR, H.BETNR, H.AKTE, H.DATUM as DAT, H.ART, H.TEXT, H.BENUTZER, H.DATEI, H.GELESEN, H.MODIFIED";
+
+        /// <summary>
+        /// Die Historie einer Akte; eine BetNr außer -10 sieht nur die online sichtbaren Einträge ihrer Akten.
+        /// </summary>
+        public static List<ParamHistory> GetHistory(string strCs, int nAkte, int nBetNr)
+        {
+            return Read<ParamHistory>(strCs, _strHistory + " from HISTORY H where AKTE=:1 and (:2 = -10 or (ONLINE = 1 and AKTE in "
+                + "(select AKTE from AKTEBET where BETNR=:2))) order by DATUM, HNR", nAkte, nBetNr);
+        }
+
+        /// <summary>
+        /// Ungelesene Eingangspost für alle und die für den Sachbearbeiter der Akte.
+        /// </summary>
+        public static List<ParamEingangspost> GetEingangspost(string strCs, int nMaNr)
+        {
+            return Read<ParamEingangspost>(strCs, "select H.HNR, H.AKTE, A.AZ, A.RUBRUM, H.DATUM as DAT, H.ART, H.TEXT, H.DATEI, H.BENUTZER as NAME, H.BETNR "
+                + "from HISTORY H join AKTEN A on A.NR = H.AKTE where H.GELESEN is null and (H.POSTEINGANG = 1 or (H.POSTEINGANGSB = 1 "
+                + "and A.SB = (select KUERZEL from MITARBEITER where MANR=:1))) order by H.DATUM, H.HNR", nMaNr);
+        }
+
+        /// <summary>
+        /// Ungelesene, online sichtbare Einträge in den Akten des Mandanten.
+        /// </summary>
+        public static List<ParamUnreadHistory> GetUnreadHistory(string strCs, int nBetNr)
+        {
+            return Read<ParamUnreadHistory>(strCs, _strHistory + ", A.AZ, A.RUBRUM, A.WEGEN from HISTORY H join AKTEN A on A.NR = H.AKTE "
+                + "where H.GELESEN is null and H.ONLINE = 1 and H.AKTE in (select AKTE from AKTEBET where BETNR=:1) order by H.DATUM, H.HNR", nBetNr);
+        }
+
+        /// <summary>
+        /// Markiert den Eintrag als gelesen; false, wenn es ihn in der Akte nicht gibt.
+        /// </summary>
+        public static bool HistoryEntryRead(string strCs, int nAkte, int nHNr, string strPath)
+        {
+            return RalmevoDBHelper.Exec(strCs, "update HISTORY set GELESEN=:1, MODIFIED=:1 where AKTE=:2 and HNR=:3", DateTime.Now, nAkte, nHNr) > 0;
+        }
+        #endregion
 
         public static string HistoryGetFileName(string strCs, int nHNr) { throw new NotImplementedException("issue 6"); }
         public static string GetDiktatordner(string strCs, int nMaNr) { throw new NotImplementedException("issue 6"); }

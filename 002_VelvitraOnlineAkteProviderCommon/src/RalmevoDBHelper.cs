@@ -149,7 +149,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         /// </summary>
         public static BETEILIGTEDataTable FillBeteiligte3_1(string strCs, int nAkte)
         {
-            return Fill(strCs, new BETEILIGTEDataTable(), string.Format(_strBeteiligte, ", STELLUNG, BETREFF"), nAkte);
+            return Fill(strCs, new BETEILIGTEDataTable(), string.Format(_strBeteiligte, ", AB.STELLUNG, AB.BETREFF"), nAkte);
         }
 
         /// <summary>

@@ -123,8 +123,8 @@ namespace Velvitra.Ext.Data
     /// </summary>
     public T Fill<T>(T t) where T : DataTable
     {
-      using (DbDataReader r = _cmd.ExecuteReader())
-        t.Load(r);
+      using (SqliteDataAdapter da = new SqliteDataAdapter(_cmd))
+        da.Fill(t);
       return t;
     }
 
