@@ -8,13 +8,13 @@ using Velvitra.OnlineAkte.ClientServer;
 using Velvitra.OnlineAkte.ProviderCommon;
 using Xunit;
 using static AdvoNetCommon.LoginDataProv.eLoginType;
+using static Tests.Db;
 using static Tests.TerminTests;
 
 namespace Tests
 {
   public class AkteTests
   {
-    static readonly LoginDataProv Client = Db.Login("mueller"), Staff = Db.Login("anna", Mitarbeiter);
 
     [Fact]
     public void GetAktenByWildcardStatusAndWhoAsks()

@@ -34,7 +34,7 @@ namespace Tests
       ProviderConfiguration.Instance.Load();
       if (!_bSeeded)
         Exec("insert into SYSTEMVAR values ('Historie', 1, :1);"
-        + "insert into MITARBEITER values (1, 'AB', 'Anna Berg', 'anna', 'pw'), (2, 'CD', 'Ben Dorn', 'ben', 'pw');"
+        + "insert into MITARBEITER (MANR, KUERZEL, NAME, BENUTZER, PASSWORT) values (1, 'AB', 'Anna Berg', 'anna', 'pw'), (2, 'CD', 'Ben Dorn', 'ben', 'pw');"
         + "insert into BET (BETNR, ANREDE, VORNAME, NAME, EMAIL, BENUTZER, PASSWORT) values (10, 'Herr', 'Max', 'Müller', 'm@example.org', 'mueller', 'pw'), (11, 'Herr', null, 'Ra Rech', null, 'ra', 'pw');"
         + "insert into AKTEN (NR, AZ, RUBRUM) values (1, '1/26', 'Müller ./. Schmidt'), (2, '2/26', 'Meier ./. Kunz');"
         + "insert into AKTEBET (AKTE, BETNR, ROLLE, BETREFF) values (1, 10, 'Mandant', 'Kauf'), (1, 11, 'Anwalt', null)", Path.Combine(Dir, "akten"));
@@ -42,6 +42,9 @@ namespace Tests
       ProviderConfiguration.Instance.Kanzleien[strKanzlei].Databases.Add("kanzlei", new DatabaseElement("kanzlei", Conn));
       return new RalmevoProvider(strKanzlei, "kanzlei", Conn, "kpw") { Logger = new TestLogger() };
     }
+
+    public static readonly LoginDataProv Client = Login("mueller"), Lawyer = Login("ra", LoginDataProv.eLoginType.Anwalt),
+      Staff = Login("anna", LoginDataProv.eLoginType.Mitarbeiter), Portal = Login("Kanzlei", LoginDataProv.eLoginType.OnlineAkte, "kpw");
 
     public static LoginDataProv Login(string strUser, LoginDataProv.eLoginType t = LoginDataProv.eLoginType.Mandant, string strPassword = "pw")
     {

@@ -7,12 +7,12 @@ using AdvoNetCommon.Enums;
 using Velvitra.OnlineAkte.ProviderCommon;
 using Xunit;
 using static AdvoNetCommon.LoginDataProv.eLoginType;
+using static Tests.Db;
 
 namespace Tests
 {
   public class ProviderTests
   {
-    static readonly LoginDataProv Client = Db.Login("mueller"), Lawyer = Db.Login("ra", Anwalt), Staff = Db.Login("anna", Mitarbeiter), Portal = Db.Login("Kanzlei", OnlineAkte, "kpw");
 
     [Fact]
     public void LoginPerTypeAndWrongPasswordRefused()

@@ -7,12 +7,12 @@ using Velvitra.OnlineAkte.ClientServer;
 using Velvitra.OnlineAkte.ProviderCommon;
 using Xunit;
 using static AdvoNetCommon.LoginDataProv.eLoginType;
+using static Tests.Db;
 
 namespace Tests
 {
   public class TerminTests
   {
-    static readonly LoginDataProv Client = Db.Login("mueller"), Staff = Db.Login("anna", Mitarbeiter);
     static readonly DateTime Von = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), Bis = new DateTime(2026, 3, 31, 0, 0, 0, DateTimeKind.Utc);
 
     internal static T X<T>(object[] ar) { return (T)CsUtils.FromXml((string)ar[0], typeof(T)); }

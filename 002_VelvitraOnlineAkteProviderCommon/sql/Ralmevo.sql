@@ -4,8 +4,13 @@ create table ANREDE (ANREDE varchar primary key, BANREDE varchar);
 -- settings of the database: ('Version', 1) its version, e.g. 3.1; ('Historie', 1) the folder of the Akten's files;
 -- ('Termindauer', 1) an appointment's length in minutes
 create table SYSTEMVAR (BEREICH varchar, NR integer, WERT varchar, primary key (BEREICH, NR));
--- staff; they log in with BENUTZER and PASSWORT
-create table MITARBEITER (MANR integer primary key, KUERZEL varchar, NAME varchar, BENUTZER varchar, PASSWORT varchar);
+-- staff; they log in with BENUTZER and PASSWORT; DIKTATORDNER: the folder of their dictations
+create table MITARBEITER (MANR integer primary key, KUERZEL varchar, NAME varchar, BENUTZER varchar, PASSWORT varchar,
+  DIKTATORDNER varchar);
+-- dictations of staff MANR to the Akte AKTE, and the history of their STATUS
+create table DIKTATE (NR integer primary key, MANR integer, AKTE integer, VON varchar, PFAD varchar, ANZAHL integer, TYP varchar,
+  STATUS varchar);
+create table DIKTATHISTORIE (DIKTAT integer, MANR integer, BENUTZER varchar, DATUM datetime, STATUS varchar);
 -- parties (clients, opponents, lawyers ...) by the columns of ParamBet2 and of CreateMandant's values;
 -- BENUTZER and PASSWORT are their online login
 create table BET (BETNR integer primary key, ART varchar, ANREDE varchar, TITEL varchar, VORNAME varchar, NAME varchar,

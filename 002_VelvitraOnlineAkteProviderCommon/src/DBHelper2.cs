@@ -431,12 +431,84 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         }
         #endregion
 
-        public static string HistoryGetFileName(string strCs, int nHNr) { throw new NotImplementedException("issue 6"); }
-        public static string GetDiktatordner(string strCs, int nMaNr) { throw new NotImplementedException("issue 6"); }
-        public static int DictateInsert(string strCs, int nBetNr, int nAkte, string strVon, string strPath, int nAnz, string strTyp, string strStatus) { throw new NotImplementedException("issue 6"); }
-        public static void DictateHistoryInsert(string strCs, int nBetNr, int nNr, string strUser, DateTime dt, string strStatus) { throw new NotImplementedException("issue 6"); }
-        public static LinkedList<object[]> ExecSqlQuery(string strCs, string strSql, List<ParamSql> lParams) { throw new NotImplementedException("issue 6"); }
-        public static DataTable ExecSqlQueryIntoTable(string strCs, string strSql, List<ParamSql> lParams) { throw new NotImplementedException("issue 6"); }
-        public static int ExecSqlNonQuery(string strCs, string strSql, string strSqlIdent, string strSqlIdent2, List<ParamSql> lParams, out int nIdent) { throw new NotImplementedException("issue 6"); }
+        #region Dateien und Diktate
+        public static string HistoryGetFileName(string strCs, int nHNr)
+        {
+            return RalmevoDBHelper.Scalar(strCs, "select DATEI from HISTORY where HNR=:1", nHNr) as string;
+        }
+
+        public static string GetDiktatordner(string strCs, int nMaNr)
+        {
+            return RalmevoDBHelper.Scalar(strCs, "select DIKTATORDNER from MITARBEITER where MANR=:1", nMaNr) as string;
+        }
+
+        public static int DictateInsert(string strCs, int nMaNr, int nAkte, string strVon, string strPath, int nAnz, string strTyp, string strStatus)
+        {
+            return RalmevoDBHelper.Insert(strCs, "insert into DIKTATE (MANR, AKTE, VON, PFAD, ANZAHL, TYP, STATUS) values (:1, :2, :3, :4, :5, :6, :7)",
+                nMaNr, nAkte, strVon, strPath, nAnz, strTyp, strStatus);
+        }
+
+        public static void DictateHistoryInsert(string strCs, int nMaNr, int nNr, string strUser, DateTime dt, string strStatus)
+        {
+            RalmevoDBHelper.Exec(strCs, "insert into DIKTATHISTORIE (DIKTAT, MANR, BENUTZER, DATUM, STATUS) values (:1, :2, :3, :4, :5)",
+                nNr, nMaNr, strUser, dt, strStatus);
+        }
+        #endregion
+
+        #region SQL für Plugins
+        private static SqlBaseEnv InitCmd(SqlBaseEnv env, string strSql, List<ParamSql> lParams)
+        {
+            return env.InitCmd(strSql, lParams == null ? null : lParams.Select(p => p.Value).ToArray());
+        }
+
+        /// <summary>
+        /// Die Zeilen der Abfrage mit ihren Werten.
+        /// </summary>
+        public static LinkedList<object[]> ExecSqlQuery(string strCs, string strSql, List<ParamSql> lParams)
+        {
+            LinkedList<object[]> l = new LinkedList<object[]>();
+            using (SqlBaseEnv env = new SqlBaseEnv(strCs))
+            using (IDataReader r = InitCmd(env, strSql, lParams).ExecReader())
+            {
+                while (r.Read())
+                {
+                    object[] ar = new object[r.FieldCount];
+                    r.GetValues(ar);
+                    l.AddLast(ar);
+                }
+            }
+            return l;
+        }
+
+        public static DataTable ExecSqlQueryIntoTable(string strCs, string strSql, List<ParamSql> lParams)
+        {
+            using (SqlBaseEnv env = new SqlBaseEnv(strCs))
+                return InitCmd(env, strSql, lParams).Fill(new DataTable("Table"));
+        }
+
+        /// <summary>
+        /// Führt die Anweisung aus; nRows erhält die Anzahl der Zeilen. Mit strSqlIdent wird vorher der neue Schlüssel
+        /// abgefragt, in die Parameter mit AutoInc gesetzt und zurückgegeben; strSqlIdent2 erhält ihn danach als :1.
+        /// Ohne strSqlIdent wird die Anzahl der Zeilen zurückgegeben.
+        /// </summary>
+        public static int ExecSqlNonQuery(string strCs, string strSql, string strSqlIdent, string strSqlIdent2, List<ParamSql> lParams, out int nRows)
+        {
+            using (SqlBaseEnv env = new SqlBaseEnv(strCs))
+            {
+                int nIdent = 0;
+                if (!string.IsNullOrEmpty(strSqlIdent))
+                {
+                    nIdent = Convert.ToInt32(env.InitCmd(strSqlIdent).ExecScalar());
+                    foreach (ParamSql p in (lParams ?? new List<ParamSql>()).Where(p => p.AutoInc))
+                        p.Value = nIdent;
+                }
+                nRows = InitCmd(env, strSql, lParams).ExecNonQuery();
+                if (!string.IsNullOrEmpty(strSqlIdent2))
+                    env.InitCmd(strSqlIdent2, nIdent).ExecNonQuery();
+                env.Commit();
+                return string.IsNullOrEmpty(strSqlIdent) ? nRows : nIdent;
+            }
+        }
+        #endregion
     }
 }
