@@ -32,6 +32,13 @@ namespace Tests
     public RalmevoProvider Provider(string strKanzlei = "Kanzlei")
     {
       ProviderConfiguration.Instance.Load();
+      Seed();
+      ProviderConfiguration.Instance.Kanzleien[strKanzlei].Databases.Add("kanzlei", new DatabaseElement("kanzlei", Conn));
+      return new RalmevoProvider(strKanzlei, "kanzlei", Conn, "kpw") { Logger = new TestLogger() };
+    }
+
+    public void Seed()
+    {
       if (!_bSeeded)
         Exec("insert into SYSTEMVAR values ('Historie', 1, :1);"
         + "insert into MITARBEITER (MANR, KUERZEL, NAME, BENUTZER, PASSWORT) values (1, 'AB', 'Anna Berg', 'anna', 'pw'), (2, 'CD', 'Ben Dorn', 'ben', 'pw');"
@@ -39,8 +46,6 @@ namespace Tests
         + "insert into AKTEN (NR, AZ, RUBRUM) values (1, '1/26', 'Müller ./. Schmidt'), (2, '2/26', 'Meier ./. Kunz');"
         + "insert into AKTEBET (AKTE, BETNR, ROLLE, BETREFF) values (1, 10, 'Mandant', 'Kauf'), (1, 11, 'Anwalt', null)", Path.Combine(Dir, "akten"));
       _bSeeded = true;
-      ProviderConfiguration.Instance.Kanzleien[strKanzlei].Databases.Add("kanzlei", new DatabaseElement("kanzlei", Conn));
-      return new RalmevoProvider(strKanzlei, "kanzlei", Conn, "kpw") { Logger = new TestLogger() };
     }
 
     public static readonly LoginDataProv Client = Login("mueller"), Lawyer = Login("ra", LoginDataProv.eLoginType.Anwalt),

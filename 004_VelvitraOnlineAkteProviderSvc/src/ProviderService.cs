@@ -8,7 +8,6 @@ using System.Diagnostics;
 using Velvitra.OnlineAkte.ProviderCommon;
 using System.Configuration;
 using System.IO;
-using Velvitra.Ext.Configuration;
 using System.Net.Sockets;
 using System.Runtime.Remoting;
 using Belikov.GenuineChannels.DotNetRemotingLayer;
@@ -145,7 +144,14 @@ namespace Velvitra.OnlineAkte.ProviderSvc
 
         protected override void OnStop()
         {
-            RequestAdditionalTime(1000);
+            try
+            {
+                RequestAdditionalTime(1000);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono's ServiceBase has no service control manager to ask for more time
+            }
             if (_workerThread != null && _workerThread.IsAlive)
             {
                 _eventStop.Set();
@@ -219,7 +225,7 @@ namespace Velvitra.OnlineAkte.ProviderSvc
 
                     foreach (DataProvider.KanzleinameDatabase kd in toUnpublish)
                     {
-                        DataProvider.Instance.UnpublishDB(kd.Kanzleiname, freigaben[kd], kd.Database);
+                        DataProvider.Instance.UnpublishDB(kd.Kanzleiname, null, kd.Database);
                         providersWrongPassword.Remove(kd.Kanzleiname);
                     }
 
