@@ -18,7 +18,8 @@ namespace Tests
   public class Svc : IDisposable
   {
     public readonly Db Db = new Db();
-    public readonly int PortalPort = FreePort(), RemotePort = FreePort();
+    public readonly int PortalPort = FreePort();
+    public int RemotePort = FreePort();
     public readonly string ProgDir;
     private readonly ConcurrentQueue<string> _portalOut = new ConcurrentQueue<string>();
     private Process _portal, _svc;
