@@ -40,7 +40,8 @@ namespace Tests
     }
 
     /// <param name="strPassword">the Kanzlei's password in the program's config; the portal knows "geheim"</param>
-    public Svc(string strPassword = "geheim", bool bKanzleien = true)
+    /// <param name="edit">changes to the program's config</param>
+    public Svc(string strPassword = "geheim", bool bKanzleien = true, Action<XDocument> edit = null)
     {
       Db.Seed();
       ProgDir = Path.Combine(Db.Dir, "prog");
@@ -56,6 +57,8 @@ namespace Tests
       x.Descendants("Database").Single().SetAttributeValue("ConnectionString", Db.Conn);
       if (!bKanzleien)
         x.Descendants().Where(e => e.Name == "Kanzleien" || (string)e.Attribute("name") == "Kanzleien").Remove();
+      if (edit != null)
+        edit(x);
       x.Save(strConfig);
 
       StartPortal();

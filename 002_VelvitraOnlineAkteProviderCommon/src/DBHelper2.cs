@@ -34,8 +34,55 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             }
         }
 
-        public static ISqlBaseEnvHolder Env(string strDb) { throw new NotImplementedException("issue 9"); }
-        public static void InviteUser(SqlBaseEnv env, int nBetNr, out string strMandantMail, out string strMandantName, out string strBenutzerName, out string strBetName) { throw new NotImplementedException("issue 9"); }
+        #region Einladung und E-Mail
+        /// <summary>
+        /// Eine Verbindung zur Datenbank dieses Namens aus der Konfiguration.
+        /// </summary>
+        public static ISqlBaseEnvHolder Env(string strDb)
+        {
+            DatabaseElement db = ProviderConfiguration.Instance.Kanzleien.Values.Select(k => k.Databases[strDb]).FirstOrDefault(d => d != null);
+            if (db == null)
+                throw new AdvoNetException("unbekannte Datenbank " + strDb);
+            return new SqlBaseEnv(db.ConnectionString);
+        }
+
+        /// <summary>
+        /// Legt für den Beteiligten einen neuen, noch nicht aktivierten Online-Benutzer an (ohne Commit):
+        /// ein zufälliger Benutzername, mit dem er sein Kennwort setzt.
+        /// </summary>
+        public static void InviteUser(SqlBaseEnv env, int nBetNr, out string strMandantMail, out string strMandantName, out string strBenutzerName, out string strBetName)
+        {
+            ParamBet bet = Read<ParamBet>(env.InitCmd("select * from BET where BETNR=:1", nBetNr)).FirstOrDefault();
+            if (bet == null || string.IsNullOrEmpty(bet.Email))
+                throw new AdvoNetException(string.Format("Der Beteiligte {0} hat keine E-Mail-Adresse.", nBetNr));
+            strMandantMail = bet.Email;
+            strMandantName = bet.Name;
+            strBetName = ((bet.Vorname ?? string.Empty) + " " + bet.Name).Trim();
+            strBenutzerName = "m" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            env.InitCmd("update BET set BENUTZER=:1, PASSWORT=null where BETNR=:2", strBenutzerName, nBetNr).ExecNonQuery();
+        }
+
+        /// <summary>
+        /// Setzt das Kennwort des eingeladenen Benutzers; false, wenn es ihn nicht gibt oder er schon aktiviert ist.
+        /// </summary>
+        public static bool ActivateUser(string strCs, int nBetNr, string strBenutzer, string strPasswort)
+        {
+            return RalmevoDBHelper.Exec(strCs, "update BET set PASSWORT=:1 where BETNR=:2 and BENUTZER=:3 and PASSWORT is null",
+                strPasswort, nBetNr, strBenutzer) > 0;
+        }
+
+        /// <summary>
+        /// Die online sichtbaren Einträge nach dtVon bis dtBis mit den Mandanten ihrer Akten, die eine E-Mail-Adresse haben.
+        /// </summary>
+        public static DataTable GetMailEntries(string strCs, DateTime dtVon, DateTime dtBis)
+        {
+            using (SqlBaseEnv env = new SqlBaseEnv(strCs))
+                return env.InitCmd("select H.HNR, H.AKTE, A.AZ, A.RUBRUM, B.BETNR, B.EMAIL, B.NAME, B.BANREDE from HISTORY H join AKTEN A on A.NR = H.AKTE "
+                    + "join AKTEBET AB on AB.AKTE = H.AKTE and AB.ROLLE = 'Mandant' join BET B on B.BETNR = AB.BETNR "
+                    + "where H.ONLINE = 1 and H.DATUM > :1 and H.DATUM <= :2 and coalesce(B.EMAIL, '') <> '' order by B.BETNR, H.AKTE, H.HNR",
+                    dtVon, dtBis).Fill(new DataTable("Mails"));
+        }
+        #endregion
 
         #region Param*-Objekte
         private static PropertyInfo Prop(Type t, string strColumn)

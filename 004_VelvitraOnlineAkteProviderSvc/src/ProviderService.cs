@@ -115,7 +115,7 @@ namespace Velvitra.OnlineAkte.ProviderSvc
             }
         }
 
-        private string DecryptPassword(string strPassword)
+        internal static string DecryptPassword(string strPassword)
         {
             if (!strPassword.StartsWith(Utils.EncryptePasswordPrefix))
             {
