@@ -22,6 +22,8 @@ namespace Tests
         svc.Portal("login Mitarbeiter anna pw");
         svc.Portal("Kanzlei/kanzlei GetAktenCount \"\"");
         Assert.True(svc.WaitPortal("2"));
+        svc.Portal("Kanzlei/kanzlei GetVersion");
+        Assert.True(svc.WaitPortal("100000000"));
 
         svc.Stop();
         Assert.True(svc.WaitPortal("aufgehoben: Kanzlei/kanzlei"));

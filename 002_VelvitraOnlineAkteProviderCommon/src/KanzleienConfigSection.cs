@@ -41,7 +41,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         /// <summary>
         /// null für einen unbekannten Namen.
         /// </summary>
-        public T this[string strName] { get { return (T)BaseGet(strName); } }
+        public new T this[string strName] { get { return (T)BaseGet(strName); } }
         public IEnumerable<T> Values { get { return this.Cast<T>(); } }
         public bool ContainsKey(string strName) { return BaseGet(strName) != null; }
         public void Add(string strName, T element) { element.Name = strName; BaseAdd(element); }
