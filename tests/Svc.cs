@@ -13,7 +13,7 @@ namespace Tests
 {
   /// <summary>
   /// The portal stand-in and the provider program under mono-service, as their users run them, on a
-  /// seeded database; the program runs from a copy in the database's folder with its own config.
+  /// seeded database; the program runs from a copy in the database's folder with its config made from App.config.
   /// </summary>
   public class Svc : IDisposable
   {
@@ -49,7 +49,7 @@ namespace Tests
       foreach (string f in Directory.GetFiles(Built("004_VelvitraOnlineAkteProviderSvc")))
         File.Copy(f, Path.Combine(ProgDir, Path.GetFileName(f)));
       string strConfig = Path.Combine(ProgDir, "ProviderSvc.exe.config");
-      XDocument x = XDocument.Load(strConfig);
+      XDocument x = XDocument.Load(Path.Combine(Built("004_VelvitraOnlineAkteProviderSvc"), "../../../App.config"));
       foreach (XElement e in x.Descendants("add"))
         e.SetAttributeValue("value", e.Attribute("key").Value == "RemotePort" ? RemotePort.ToString() : e.Attribute("key").Value == "EMailSmtpPassword" ? "smtp"
           : e.Attribute("key").Value == "LorroRenServer1" ? string.Format("tcp://127.0.0.1:{0}/OnlineAkteServer", PortalPort) : e.Attribute("value").Value);
