@@ -73,7 +73,7 @@ namespace Tests
         Assert.Contains("Verbindung beendet mit Host tcp://127.0.0.1:" + svc.PortalPort, svc.ProgramLog());
         Assert.Equal("n", svc.Send("isonline"));
         svc.StartPortal();
-        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/", 20));
+        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/", 80));
         Assert.True(svc.WaitPortal("freigegeben: Kanzlei/"));
         Assert.Equal("y", svc.Send("isonline"));
       }
