@@ -93,6 +93,20 @@ namespace Tests
     }
 
     [Fact]
+    public void EingangspostForTheSachbearbeiterOfANewAkte()
+    {
+      using (Db db = new Db())
+      {
+        RalmevoProvider p = db.Provider();
+        object[] a = new object[22];
+        a[0] = -1; a[10] = "Anna Berg";
+        int nAkte = (int)p.Call(Staff, "CreateAkte", a)[0];
+        p.AddHistoryEntry(Client, nAkte, "Brief", null);
+        Assert.Equal(nAkte, X<List<ParamEingangspost>>(p.Call(Staff, "GetEingangspost")).Single().Akte);
+      }
+    }
+
+    [Fact]
     public void AddBuchungAnswersNrOrMessage()
     {
       using (Db db = new Db())

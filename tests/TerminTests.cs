@@ -56,6 +56,42 @@ namespace Tests
     }
 
     [Fact]
+    public void TerminEndReadsTheSameThroughBothForms()
+    {
+      using (Db db = new Db())
+      {
+        RalmevoProvider p = db.Provider();
+        TERMINEDataTable t = new TERMINEDataTable();
+        TERMINERow r = t.NewTERMINERow();
+        r.FRNR = 0; r.AKTE = 1; r.DATUM = new DateTime(2026, 3, 10, 9, 0, 0); r.DATUMBIS = r.DATUM.AddHours(1);
+        t.Rows.Add(r);
+        int nAlt = (int)p.Call(Staff, "AddTermin", t)[0];
+        DateTime dtEnde = r.DATUMBIS.ToUniversalTime();
+        ParamTermin pt = X<ParamTermin>(p.Call(Staff, "FillTermin2", nAlt));
+        Assert.Equal(dtEnde, pt.DatumBis + pt.UhrzeitBis);
+        db.Exec("update TERMINE set FAHRTANZEIGEN=2, ERNEUTERINNERN=30");
+        Assert.Equal(dtEnde, X<List<ParamTermin>>(p.Call(Staff, "GetTermine2", Von, Bis)).Single(x => x.FrNr == nAlt - 300000000).Datum);
+
+        pt = new ParamTermin { Nr = 1, Datum = dtEnde, DatumBis = dtEnde.Date, UhrzeitBis = dtEnde.TimeOfDay.Add(TimeSpan.FromHours(2)), Text = "Neu" };
+        int nNeu = (int)p.Call(Staff, "AddTermin2", CsUtils.ToXml(pt))[0];
+        Assert.Equal(dtEnde.AddHours(2).ToLocalTime(), ((TERMINEDataTable)p.Call(Staff, "FillTermin", nNeu)[0]).Single().DATUMBIS);
+      }
+    }
+
+    [Fact]
+    public void ModifyTermin2KeepsPreparationAndTravelTime()
+    {
+      using (Db db = new Db())
+      {
+        RalmevoProvider p = db.Provider();
+        db.Exec("insert into TERMINE (FRNR, DATUM, DATUMBIS, UHRZEITBIS, TEXT, VORBEREITUNGSDAUER, FAHRZEIT) values (1, '2026-03-02 10:00:00', '2026-03-02 11:00:00', 396000000000, 'T', 18000000000, 27000000000)");
+        p.Call(Staff, "ModifyTermin2", CsUtils.ToXml(X<ParamTermin>(p.Call(Staff, "FillTermin2", 1))));
+        Assert.Equal(27000000000L, db.Scalar("select FAHRZEIT from TERMINE"));
+        Assert.Equal("Vortermin: T", X<List<ParamTermin>>(p.Call(Staff, "GetTermine2", Von, Bis))[1].Text);
+      }
+    }
+
+    [Fact]
     public void Termine2ForStaffWithDerivedEntriesAndDoneOnlyWhenSet()
     {
       using (Db db = new Db())
@@ -106,6 +142,20 @@ namespace Tests
         Assert.Equal("Frist neu", X<ParamFrist>(p.Call(Staff, "FillToDo", n1)).Text);
         p.Call(Staff, "DeleteToDo", n2);
         Assert.Null(db.Scalar("select FRNR from FRISTEN where FRNR=:1", n2));
+      }
+    }
+
+    [Fact]
+    public void ModifyToDoKeepsHiddenExtraData()
+    {
+      using (Db db = new Db())
+      {
+        RalmevoProvider p = db.Provider();
+        int n = (int)p.Call(Staff, "AddToDo", CsUtils.ToXml(new ParamFrist { Datum = Von, Text = "Frist", SB = "AB", Notizen = "intern", Gespraechspartner = "Max", Rufnummer = "0221 1" }))[0];
+        ParamFrist pf = X<ParamFrist>(p.Call(Staff, "FillToDo", n));
+        Assert.Null(pf.Notizen);
+        p.Call(Staff, "ModifyToDo", CsUtils.ToXml(pf));
+        Assert.Equal(1L, db.Scalar("select count(*) from FRISTEN where NOTIZEN='intern' and GESPRAECHSPARTNER='Max' and RUFNUMMER='0221 1'"));
       }
     }
 

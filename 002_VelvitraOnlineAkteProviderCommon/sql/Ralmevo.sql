@@ -36,7 +36,8 @@ create table RECHTE (MANR integer, BETNR integer, RECHT varchar);
 create table HISTORY (HNR integer primary key, AKTE integer, BETNR integer, DATUM datetime, BENUTZER varchar, ART varchar,
   TEXT varchar, DATEI varchar, QUELLE varchar, POSTEINGANG integer, POSTEINGANGSB integer, ONLINE integer, GELESEN datetime,
   MODIFIED datetime);
--- appointments of the Akte NR, by the columns of ParamTermin (spans in ticks; ANWALT: the staff's KUERZEL, empty for all);
+-- appointments of the Akte NR, by the columns of ParamTermin (spans in ticks; the end: DATUMBIS with its time, UHRZEITBIS
+-- that time; ANWALT: the staff's KUERZEL, empty for all);
 -- ERLEDIGT, DAUERTERMIN ... 0 or 1
 create table TERMINE (FRNR integer primary key, NR integer, DATUM datetime, UHRZEITBIS integer, DATUMBIS datetime, TEXT varchar,
   NOTIZ varchar, ORT varchar, RAUM varchar, ERINNERUNG integer, ERINNERUNGSDAUER integer, VORBEREITUNGSDAUER integer,

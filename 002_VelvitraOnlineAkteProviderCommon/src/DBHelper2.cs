@@ -201,14 +201,24 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         public static int AddTermin2(string strCs, int nBetNr, LoginDataProv loginData, ParamTermin pt)
         {
             TermineTodosHelper.ToLocalTime(ref pt);
+            pt.DatumBis = pt.DatumBis.Add(pt.UhrzeitBis);
             pt.ZuletztGeaendertAm = DateTime.Now;
             pt.ZuletztGeaendertVon = loginData.User;
             return Save(strCs, "TERMINE", pt);
         }
 
+        /// <summary>
+        /// Vorbereitungsdauer und Fahrzeit bleiben, wie sie gespeichert sind (sie kommen nicht durch das XML).
+        /// </summary>
         public static void ModifyTermin2(string strCs, int nBetNr, LoginDataProv loginData, ParamTermin pt)
         {
             TermineTodosHelper.ToLocalTime(ref pt);
+            pt.DatumBis = pt.DatumBis.Add(pt.UhrzeitBis);
+            foreach (ParamTermin ptAlt in Read<ParamTermin>(strCs, "select VORBEREITUNGSDAUER, FAHRZEIT from TERMINE where FRNR=:1", pt.FrNr))
+            {
+                pt.VorbereitungsDauer = ptAlt.VorbereitungsDauer;
+                pt.Fahrzeit = ptAlt.Fahrzeit;
+            }
             pt.ZuletztGeaendertAm = DateTime.Now;
             pt.ZuletztGeaendertVon = loginData.User;
             Save(strCs, "TERMINE", pt, pt.FrNr);
@@ -255,9 +265,18 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             return Save(strCs, "FRISTEN", pf);
         }
 
+        /// <summary>
+        /// Notizen, Gesprächspartner und Rufnummer, die als null kommen (verborgen), bleiben, wie sie gespeichert sind.
+        /// </summary>
         public static void ModifyToDo(string strCs, int nBetNr, LoginDataProv loginData, ParamFrist pf)
         {
             TermineTodosHelper.ToLocalTime(ref pf);
+            foreach (ParamFrist pfAlt in Read<ParamFrist>(strCs, "select NOTIZEN, GESPRAECHSPARTNER, RUFNUMMER from FRISTEN where FRNR=:1", pf.FrNr))
+            {
+                pf.Notizen = pf.Notizen ?? pfAlt.Notizen;
+                pf.Gespraechspartner = pf.Gespraechspartner ?? pfAlt.Gespraechspartner;
+                pf.Rufnummer = pf.Rufnummer ?? pfAlt.Rufnummer;
+            }
             pf.ZuletztGeaendertAm = DateTime.Now;
             Save(strCs, "FRISTEN", pf, pf.FrNr);
         }
@@ -451,13 +470,13 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         }
 
         /// <summary>
-        /// Ungelesene Eingangspost für alle und die für den Sachbearbeiter der Akte.
+        /// Ungelesene Eingangspost für alle und die für den Sachbearbeiter der Akte (sein Kürzel oder sein Name).
         /// </summary>
         public static List<ParamEingangspost> GetEingangspost(string strCs, int nMaNr)
         {
             return Read<ParamEingangspost>(strCs, "select H.HNR, H.AKTE, A.AZ, A.RUBRUM, H.DATUM as DAT, H.ART, H.TEXT, H.DATEI, H.BENUTZER as NAME, H.BETNR "
                 + "from HISTORY H join AKTEN A on A.NR = H.AKTE where H.GELESEN is null and (H.POSTEINGANG = 1 or (H.POSTEINGANGSB = 1 "
-                + "and A.SB = (select KUERZEL from MITARBEITER where MANR=:1))) order by H.DATUM, H.HNR", nMaNr);
+                + "and exists (select 1 from MITARBEITER M where M.MANR=:1 and A.SB in (M.KUERZEL, M.NAME)))) order by H.DATUM, H.HNR", nMaNr);
         }
 
         /// <summary>

@@ -226,14 +226,14 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         /// </summary>
         public static int AddTermin(string strCs, int nBetNr, LoginDataProv loginData, TERMINERow row)
         {
-            return Insert(strCs, "insert into TERMINE (NR, DATUM, DATUMBIS, TEXT, ORT, ANWALT, ZULETZTGEAENDERTAM, ZULETZTGEAENDERTVON) values (:1, :2, :3, :4, :5, :6, :7, :8)",
-                row.AKTE, row.DATUM, row.DATUMBIS, row.TEXT, row.ORT, row.ANWALT, DateTime.Now, loginData.User);
+            return Insert(strCs, "insert into TERMINE (NR, DATUM, DATUMBIS, TEXT, ORT, ANWALT, ZULETZTGEAENDERTAM, ZULETZTGEAENDERTVON, UHRZEITBIS) values (:1, :2, :3, :4, :5, :6, :7, :8, :9)",
+                row.AKTE, row.DATUM, row.DATUMBIS, row.TEXT, row.ORT, row.ANWALT, DateTime.Now, loginData.User, row.DATUMBIS.TimeOfDay.Ticks);
         }
 
         public static void ModifyTermin(string strCs, int nBetNr, LoginDataProv loginData, TERMINERow row)
         {
-            Exec(strCs, "update TERMINE set NR=:1, DATUM=:2, DATUMBIS=:3, TEXT=:4, ORT=:5, ANWALT=:6, ZULETZTGEAENDERTAM=:7, ZULETZTGEAENDERTVON=:8 where FRNR=:9",
-                row.AKTE, row.DATUM, row.DATUMBIS, row.TEXT, row.ORT, row.ANWALT, DateTime.Now, loginData.User, row.FRNR);
+            Exec(strCs, "update TERMINE set NR=:1, DATUM=:2, DATUMBIS=:3, TEXT=:4, ORT=:5, ANWALT=:6, ZULETZTGEAENDERTAM=:7, ZULETZTGEAENDERTVON=:8, UHRZEITBIS=:10 where FRNR=:9",
+                row.AKTE, row.DATUM, row.DATUMBIS, row.TEXT, row.ORT, row.ANWALT, DateTime.Now, loginData.User, row.FRNR, row.DATUMBIS.TimeOfDay.Ticks);
         }
 
         public static TERMINEDataTable FillTermin(string strCs, int nBetNr, LoginDataProv loginData, int nFrNr)
