@@ -83,5 +83,20 @@ namespace Tests
         Assert.True(svc.WaitPortal("freigegeben: Kanzlei/kanzlei"));
       }
     }
+
+    [Fact]
+    public void DatabaseWithoutConnectionStringIsReachedByItsName()
+    {
+      using (Svc svc = new Svc())
+      {
+        System.IO.File.Copy(svc.Db.Conn, System.IO.Path.Combine(svc.ProgDir, "zwei.db"));
+        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/kanzlei"));
+        Assert.Equal("ok", svc.Send("addDatabase", "Kanzlei", "zwei.db"));
+        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/zwei.db"));
+        svc.Portal("login Mitarbeiter anna pw");
+        svc.Portal("Kanzlei/zwei.db GetAktenCount \"\"");
+        Assert.True(svc.WaitPortal("2"));
+      }
+    }
   }
 }

@@ -36,6 +36,28 @@ namespace Tests
     }
 
     [Fact]
+    public void PathReplacementsOfTheConfiguredDatabase()
+    {
+      using (Svc svc = new Svc(edit: x => x.Descendants("Database").Single().Add(System.Xml.Linq.XElement.Parse("<PathReplacements>"
+        + "<PathReplacement Name=\"/srv/\" Replace=\"kurz/\" /><PathReplacement Name=\"/srv/akten/\" Replace=\"lang/\" Standort=\"Köln\" /></PathReplacements>"))))
+      {
+        Directory.CreateDirectory(Path.Combine(svc.ProgDir, "kurz"));
+        File.WriteAllText(Path.Combine(svc.ProgDir, "kurz", "a.txt"), "kurz");
+        Directory.CreateDirectory(Path.Combine(svc.ProgDir, "lang"));
+        File.WriteAllText(Path.Combine(svc.ProgDir, "lang", "a.txt"), "langer");
+        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/kanzlei"));
+        svc.Portal("login Mitarbeiter anna pw");
+        svc.Portal("Kanzlei/kanzlei GetFileLength /srv/a.txt");
+        Assert.True(svc.WaitPortal("4"));
+        svc.Portal("Kanzlei/kanzlei GetFilePart /srv/akten/a.txt 0 6");
+        Assert.True(svc.WaitPortal("6 Bytes: langer"));
+        svc.Portal("Kanzlei/kanzlei CreateFile /srv/akten/neu.txt 3");
+        Assert.True(svc.WaitPortal("True"));
+        Assert.True(File.Exists(Path.Combine(svc.ProgDir, "lang", "neu.txt")));
+      }
+    }
+
+    [Fact]
     public void DownloadInPartsOfOneMiB()
     {
       using (Db db = new Db())

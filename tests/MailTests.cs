@@ -74,6 +74,23 @@ namespace Tests
     }
 
     [Fact]
+    public void UploadNoticeThatFailsIsLoggedNotAnswered()
+    {
+      SmtpSink sink = new SmtpSink();
+      sink.Dispose();
+      using (Svc svc = new Svc(edit: Settings(sink)))
+      {
+        Assert.True(svc.WaitPortal("freigegeben"));
+        Assert.Equal("ok", svc.Send("changeKanzleiSetting", "Kanzlei", "EMailForUpload", "upload@kanzlei.example"));
+        svc.Portal("login Mandant mueller pw");
+        svc.Portal("Kanzlei/kanzlei AddHistoryEntry 1 Brief /tmp/brief.pdf");
+        Assert.True(svc.WaitPortal("(null)"));
+        Assert.Equal(1L, svc.Db.Scalar("select count(*) from HISTORY where TEXT='Brief'"));
+        Assert.Contains("Fehler bei der Benachrichtigung über den neuen Eintrag zu Akte 1", svc.ProgramLog());
+      }
+    }
+
+    [Fact]
     public void InvitedClientActivatesHisLoginOnce()
     {
       using (SmtpSink sink = new SmtpSink())

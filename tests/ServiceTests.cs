@@ -55,7 +55,7 @@ namespace Tests
         Assert.True(svc.WaitPortal("freigegeben: Kanzlei/kanzlei"));
 
         // a database that left the configuration is unpublished
-        File.WriteAllText(Path.Combine(svc.ProgDir, "ProviderSvc.exe.config"), Regex.Replace(svc.Config(), "<Database [^>]*/>", ""));
+        File.WriteAllText(Path.Combine(svc.ProgDir, "ProviderSvc.exe.config"), Regex.Replace(svc.Config(), "<Database (?:[^>]*/>|.*?</Database>)", "", RegexOptions.Singleline));
         Assert.Equal("ok", svc.Send("loadConfig"));
         Assert.True(svc.WaitPortal("aufgehoben: Kanzlei/kanzlei"));
       }

@@ -118,6 +118,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
                         continue;
                     RalmevoProvider provider = new RalmevoProvider(strKanzlei, db.Name, db.ConnectionString, strPassword) { Logger = logger };
                     provider.NewHistoryEntry += Provider_NewHistoryEntry;
+                    foreach (PathReplacementElement pr in db.PathReplacements.Values)
+                        provider.AddPathReplacement(pr.Name, pr.Replace, pr.Standort);
                     try
                     {
                         GetServer(_arServer[i]).Publish(strKanzlei, strPassword, db.Name, provider);
@@ -199,11 +201,23 @@ namespace Velvitra.OnlineAkte.ProviderCommon
                 Log(GetLogger(kd.Kanzleiname, kd.Database.Name), strEntry);
         }
 
+        /// <summary>
+        /// Ein Fehler des Empfängers (etwa die E-Mail zum Upload) kommt ins Log der Datenbank, nicht zum Portal.
+        /// </summary>
         private void Provider_NewHistoryEntry(object sender, RalmevoProvider.AddedToHistoryEventArgs e)
         {
             EventHandler<RalmevoProvider.AddedToHistoryEventArgs> h = NewHistoryEntry;
-            if (h != null)
-                h(sender, e);
+            try
+            {
+                if (h != null)
+                    h(sender, e);
+            }
+            catch (Exception ex)
+            {
+                RalmevoProvider provider = (RalmevoProvider)sender;
+                if (provider.Logger != null)
+                    provider.Logger.Log(ex, "Fehler bei der Benachrichtigung über den neuen Eintrag zu Akte " + e.AkteNr, eLogLevel.error);
+            }
         }
     }
 }

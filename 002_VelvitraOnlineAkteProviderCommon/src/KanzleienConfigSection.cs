@@ -1,6 +1,6 @@
 /*
  * The "Kanzleien" section of the exe configuration: each Kanzlei with its settings as attributes
- * (named as the properties) and its databases with their connection strings.
+ * (named as the properties) and its databases with their connection strings and path replacements.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -66,8 +66,26 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             ConnectionString = strConnectionString;
         }
 
+        /// <summary>
+        /// Ohne eigene Verbindungszeichenfolge wird die Datenbank über ihren Namen erreicht.
+        /// </summary>
         [ConfigurationProperty("ConnectionString")]
-        public string ConnectionString { get { return Attr(); } set { SetAttr(value); } }
+        public string ConnectionString { get { return string.IsNullOrEmpty(Attr()) ? Name : Attr(); } set { SetAttr(value); } }
+
+        [ConfigurationProperty("PathReplacements")]
+        [ConfigurationCollection(typeof(PathReplacementElement), AddItemName = "PathReplacement")]
+        public ElementDictionary<PathReplacementElement> PathReplacements { get { return (ElementDictionary<PathReplacementElement>)this["PathReplacements"]; } }
+    }
+
+    /// <summary>
+    /// Pfade, die mit Name beginnen, werden mit Replace statt Name gelesen und geschrieben.
+    /// </summary>
+    public class PathReplacementElement : NamedElement
+    {
+        [ConfigurationProperty("Replace")]
+        public string Replace { get { return Attr(); } set { SetAttr(value); } }
+        [ConfigurationProperty("Standort")]
+        public string Standort { get { return Attr(); } set { SetAttr(value); } }
     }
 
     public class KanzleiElement : NamedElement, IKanzleiData
