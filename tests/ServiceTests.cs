@@ -76,6 +76,15 @@ namespace Tests
         Assert.True(svc.WaitPortal("freigegeben: Kanzlei/", 80));
         Assert.True(svc.WaitPortal("freigegeben: Kanzlei/"));
         Assert.Equal("y", svc.Send("isonline"));
+
+        // a restart with no call in between
+        svc.KillPortal();
+        Assert.True(Svc.Wait(() => svc.Send("isonline") == "n"));
+        svc.StartPortal();
+        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/kanzlei", 130));
+        svc.Portal("login Mitarbeiter anna pw");
+        svc.Portal("Kanzlei/kanzlei GetAktenCount \"\"");
+        Assert.True(svc.WaitPortal("2"));
       }
     }
   }

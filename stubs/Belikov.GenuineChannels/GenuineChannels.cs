@@ -2,17 +2,20 @@
  * Stand-in for the remoting channel library Belikov.GenuineChannels (not served), with only the
  * types the program uses: a channel on System.Runtime.Remoting's TcpChannel, bound to and
  * advertising 127.0.0.1, that raises the global event GeneralConnectionEstablished when a call to
- * a server first succeeds and GeneralConnectionClosed, with the exception, when a call to it fails.
+ * a server first succeeds and GeneralConnectionClosed, with the exception, when a call to it fails
+ * or when a connection of its own to an established server ends.
  */
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Serialization.Formatters;
+using System.Threading;
 using Belikov.GenuineChannels.DotNetRemotingLayer;
 
 namespace Belikov.GenuineChannels.DotNetRemotingLayer
@@ -102,16 +105,48 @@ namespace Belikov.GenuineChannels.DotNetRemotingLayer
             }
             catch (Exception ex)
             {
-                lock (_established)
-                    _established.Remove(_strUrl);
-                GenuineGlobalEventProvider.Fire(GenuineEventType.GeneralConnectionClosed, _strUrl, ex);
+                Closed(ex, true);
                 throw;
             }
             bool bNew;
             lock (_established)
                 bNew = _established.Add(_strUrl);
             if (bNew)
+            {
                 GenuineGlobalEventProvider.Fire(GenuineEventType.GeneralConnectionEstablished, _strUrl, null);
+                new Thread(Watch) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>
+        /// Vergisst den Server und meldet die Verbindung als beendet; mit bAlways auch, wenn sie nicht bestand.
+        /// </summary>
+        private void Closed(Exception ex, bool bAlways)
+        {
+            bool bWas;
+            lock (_established)
+                bWas = _established.Remove(_strUrl);
+            if (bWas || bAlways)
+                GenuineGlobalEventProvider.Fire(GenuineEventType.GeneralConnectionClosed, _strUrl, ex);
+        }
+
+        /// <summary>
+        /// Hält eine eigene Verbindung zum Server offen, bis er sie beendet (etwa weil er beendet wurde).
+        /// </summary>
+        private void Watch()
+        {
+            Exception ex = new IOException("Die Verbindung wurde vom Server beendet.");
+            try
+            {
+                Uri uri = new Uri(_strUrl);
+                using (TcpClient c = new TcpClient(uri.Host, uri.Port))
+                    c.GetStream().Read(new byte[1], 0, 1);
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            Closed(ex, false);
         }
 
         public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)

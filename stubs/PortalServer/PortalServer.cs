@@ -9,7 +9,8 @@
  *   login <LoginType> <user> [password]   the login of the following calls
  *   <Kanzlei>/<db> <Member> [args]        e.g. Kanzlei/kanzlei GetAkten "*" 0 10; "..." for text with spaces
  *   <Kanzlei>/<db> CallFunction <name> [args]     object form; typed args: i:5 h:5 (short) m:1.5
- *                                                 d:2026-03-01T10:00 b:true s:text n (null), else text
+ *                                                 d:2026-03-01T10:00 b:true s:text x:text (its UTF-8 bytes)
+ *                                                 n (null), else text
  *   <Kanzlei>/<db> CallFunctionStr <name> [args]  string form
  *   quit
  */
@@ -148,6 +149,7 @@ namespace PortalServer
                 case 'm': return Convert(v, typeof(decimal));
                 case 'd': return Convert(v, typeof(DateTime));
                 case 'b': return Convert(v, typeof(bool));
+                case 'x': return Convert(v, typeof(byte[]));
                 default: return v;
             }
         }
