@@ -214,9 +214,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             }
             catch (Exception ex)
             {
-                RalmevoProvider provider = (RalmevoProvider)sender;
-                if (provider.Logger != null)
-                    provider.Logger.Log(ex, "Fehler bei der Benachrichtigung über den neuen Eintrag zu Akte " + e.AkteNr, eLogLevel.error);
+                Log(((RalmevoProvider)sender).Logger, string.Format("Fehler bei der Benachrichtigung über den neuen Eintrag zu Akte {0}: {1}", e.AkteNr, ex.Message));
             }
         }
     }
