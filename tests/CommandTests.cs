@@ -81,6 +81,12 @@ namespace Tests
         Assert.Equal("ok", svc.Send("republish"));
         Assert.True(svc.WaitPortal("aufgehoben: Kanzlei/kanzlei"));
         Assert.True(svc.WaitPortal("freigegeben: Kanzlei/kanzlei"));
+
+        // without a Kanzlei's name, the only one
+        Assert.Equal("ok", svc.Send("addDatabase", "", "drei", svc.Db.Conn));
+        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/drei", 3));
+        Assert.Equal("ok", svc.Send("remDatabase", "", "drei"));
+        Assert.True(svc.WaitPortal("aufgehoben: Kanzlei/drei", 3));
       }
     }
 

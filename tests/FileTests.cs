@@ -41,6 +41,7 @@ namespace Tests
       using (Svc svc = new Svc(edit: x => x.Descendants("Database").Single().Add(System.Xml.Linq.XElement.Parse("<PathReplacements>"
         + "<PathReplacement Name=\"/srv/\" Replace=\"kurz/\" /><PathReplacement Name=\"/srv/akten/\" Replace=\"lang/\" Standort=\"Köln\" /></PathReplacements>"))))
       {
+        svc.Db.Exec("update SYSTEMVAR set WERT='/srv' where BEREICH='Historie'");
         Directory.CreateDirectory(Path.Combine(svc.ProgDir, "kurz"));
         File.WriteAllText(Path.Combine(svc.ProgDir, "kurz", "a.txt"), "kurz");
         Directory.CreateDirectory(Path.Combine(svc.ProgDir, "lang"));
@@ -63,9 +64,10 @@ namespace Tests
       using (Db db = new Db())
       {
         RalmevoProvider p = db.Provider();
-        string strFile = Path.Combine(db.Dir, "gross.pdf");
+        string strFile = Path.Combine(db.Dir, "akten", "gross.pdf");
+        Directory.CreateDirectory(Path.GetDirectoryName(strFile));
         File.WriteAllBytes(strFile, new byte[1536 * 1024]);
-        db.Exec("insert into HISTORY (HNR, AKTE, DATEI) values (5, 1, :1)", strFile);
+        db.Exec("insert into HISTORY (HNR, AKTE, DATEI) values (5, 1, :1), (6, 2, :1)", strFile);
         Assert.Equal(new[] { "", "0", "" }, p.CallFunction(Client, "OpenDownloadFile", "6"));
         string[] r = p.CallFunction(Client, "OpenDownloadFile", "5");
         Assert.Equal(new[] { "1572864", "gross.pdf" }, r.Skip(1));
@@ -113,6 +115,7 @@ namespace Tests
         DataTable t = (DataTable)p.Call(Staff, "SqlTable", "select TEXT from FRISTEN")[0];
         Assert.Equal("Alt", t.Rows[0]["TEXT"]);
         Assert.Equal(1, p.Call(Staff, "SqlDelete", "delete from FRISTEN where FRNR=:1", Int(101))[0]);
+        Assert.Contains("Nur Mitarbeiter", Assert.Throws<AdvoNetException>(() => p.Call(Client, "SqlBrowse", "select PASSWORT from MITARBEITER")).Message);
       }
     }
 
@@ -128,6 +131,30 @@ namespace Tests
         Assert.Contains("Die Funktion Test_Nix wurde nicht gefunden", Assert.Throws<AdvoNetException>(() => p.Call(Staff, "Test_Nix")).Message);
         Assert.Contains("Das Plugin für die Funktion \"Nix_A\" wurde nicht gefunden.", Assert.Throws<AdvoNetException>(() => p.Call(Staff, "Nix_A")).Message);
       }
+    }
+
+    [Fact]
+    public void PluginsAfterADllWhoseTypesDoNotLoad()
+    {
+      using (Svc svc = new Svc())
+      {
+        // Kaputt.dll first in the folder: its base class lies in a DLL the program doesn't have
+        string strPlugins = Path.Combine(svc.ProgDir, "Plugins"), strBasis = Path.Combine(svc.Db.Dir, "Basis.dll");
+        Directory.CreateDirectory(strPlugins);
+        Compile(strBasis, "public class Basis { }");
+        Compile(Path.Combine(strPlugins, "Kaputt.dll"), "[Velvitra.OnlineAkte.Plugin.ProviderPlugin(\"Kaputt\")] public class Kaputt : Basis { }",
+          strBasis, Path.Combine(svc.ProgDir, "Velvitra.OnlineAkte.dll"));
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plugins", "SamplePlugin.dll"), Path.Combine(strPlugins, "SamplePlugin.dll"));
+        Assert.True(svc.WaitPortal("freigegeben: Kanzlei/kanzlei"));
+        svc.Portal("login Mitarbeiter anna pw");
+        svc.Portal("Kanzlei/kanzlei CallFunctionStr Test_Upper ab");
+        Assert.True(svc.WaitPortal("AB"));
+      }
+    }
+
+    static void Compile(string strDll, string strCode, params string[] arRefs)
+    {
+      Assert.Empty(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters(arRefs, strDll), strCode).Errors);
     }
   }
 }

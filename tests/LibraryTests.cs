@@ -94,6 +94,12 @@ namespace Tests
       Assert.Equal(new DateTime(2026, 1, 1, 9, 15, 0), l[2].Datum);
       Assert.Equal(new DateTime(2026, 1, 1, 11, 0, 0), l[3].Datum);
       Assert.Equal(new TimeSpan(11, 45, 0), l[3].UhrzeitBis);
+
+      // over two days, from 00:30: the preparation ends before the travel, on the day before
+      ParamTermin lang = new ParamTermin { Datum = new DateTime(2026, 1, 2, 0, 30, 0), DatumBis = new DateTime(2026, 1, 3), VorbereitungsDauer = TimeSpan.FromMinutes(30), ErneutErinnern = 45, FahrtAnzeigen = 1 };
+      ParamTermin vor = TermineTodosHelper.AddAdditionalTermine(new[] { lang }, "AB", false).ElementAt(1);
+      Assert.Equal(new DateTime(2026, 1, 1), vor.DatumBis);
+      Assert.Equal(new TimeSpan(23, 45, 0), vor.UhrzeitBis);
     }
 
     [Fact]
@@ -145,11 +151,12 @@ namespace Tests
       Assert.Equal("Familie\r\nDr. Hans Müller\r\n12345 Ort", Utils.MakeAnschrift("Familie", "Hans", "Müller", "Dr.", null, null, "12345", "Ort"));
       using (Db db = new Db())
       {
-        db.Exec("insert into ANREDE (ANREDE, BANREDE) values (:1, :2)", "Herr", "Sehr geehrter Herr*");
+        db.Exec("insert into ANREDE (ANREDE, BANREDE) values (:1, :2), (:3, :4)", "Herr", "Sehr geehrter Herr*", "Herr und Frau", "Sehr geehrte Frau*, sehr geehrter Herr*");
         using (SqlBaseEnv env = new SqlBaseEnv(db.Conn))
         {
           Assert.Equal("Sehr geehrter Herr Müller,", Utils.MakeBriefAnrede(env, "Herr", null, "Müller", null));
           Assert.Equal("Sehr geehrte Frau Müller,\r\nsehr geehrter Herr Müller,", Utils.MakeBriefAnrede(env, "Eheleute", null, "Eheleute Müller", null));
+          Assert.Equal("Sehr geehrte Frau Kunz,\r\nsehr geehrter Herr Kunz,", Utils.MakeBriefAnrede(env, "Herr und Frau", null, "Kunz", null));
         }
       }
     }

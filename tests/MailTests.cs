@@ -70,6 +70,7 @@ namespace Tests
         strMail = sink.Next();
         Assert.Contains("RCPT TO:<an@example.org>", strMail);
         Assert.Contains("Hallo", strMail);
+        Assert.Equal("ok\tkanzlei@localhost", svc.Send("getKanzleiSetting", "Kanzlei", "EMailAddress"));
       }
     }
 

@@ -129,6 +129,7 @@ namespace Tests
         Assert.Equal(Path.Combine(db.Dir, "akten", "1"), p.GetHistoryDir(Client, 1));
         Assert.Equal(Path.Combine(db.Dir, "akten", "1", "ra"), p.GetHistoryDir(Lawyer, 1));
         Assert.Null(p.GetHistoryDir(Lawyer, 2));
+        db.Exec("update SYSTEMVAR set WERT='X:\\Akten' where BEREICH='Historie'");
 
         string strStandort;
         p.AddPathReplacement("X:\\", db.Dir + "/x/", "kurz");
@@ -142,7 +143,10 @@ namespace Tests
         Assert.Throws<AdvoNetException>(() => p.WriteToFile(Client, "X:\\Akten\\a.txt", 3, new byte[] { 1, 2 }));
         Assert.Equal(4, p.GetFileLength(Lawyer, "X:\\Akten\\a.txt"));
         Assert.Equal(new byte[] { 7, 8 }, p.GetFilePart(Lawyer, "X:\\Akten\\a.txt", 1, 2));
-        Assert.Equal("Die Datei b.txt wurde nicht gefunden.", Assert.Throws<AdvoNetException>(() => p.GetFileLength(Lawyer, db.Dir + "/b.txt")).Message);
+        Assert.Equal("Die Datei b.txt wurde nicht gefunden.", Assert.Throws<AdvoNetException>(() => p.GetFileLength(Lawyer, "X:\\Akten\\b.txt")).Message);
+        Assert.Contains("nicht im Ordner der Akten", Assert.Throws<AdvoNetException>(() => p.GetFilePart(Lawyer, db.Conn, 0, 2)).Message);
+        Assert.Throws<AdvoNetException>(() => p.CreateFile(Client, db.Dir + "/neu.txt", 4));
+        Assert.False(File.Exists(db.Dir + "/neu.txt"));
       }
     }
 

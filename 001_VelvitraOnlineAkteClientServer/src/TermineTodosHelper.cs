@@ -243,13 +243,13 @@ namespace Velvitra.OnlineAkte.ClientServer
             if ((pt.FahrtAnzeigen == 1) || (pt.FahrtAnzeigen == 3))
             { // Hinfahrt
               ptVis.Datum = pt.Datum.Subtract(tsVorbereitung).Subtract(ErinnerungsDauer);
-              ptVis.DatumBis = pt.DatumBis.Date;
+              ptVis.DatumBis = pt.Datum.Subtract(ErinnerungsDauer).Date;
               ptVis.UhrzeitBis = (pt.Datum.Subtract(ErinnerungsDauer)).TimeOfDay;
             }
             else
             {
               ptVis.Datum = pt.Datum.Subtract(tsVorbereitung);
-              ptVis.DatumBis = pt.DatumBis.Date;
+              ptVis.DatumBis = pt.Datum.Date;
               ptVis.UhrzeitBis = pt.Datum.TimeOfDay;
             }
             ptVis.Text = "Vortermin: " + pt.Text;

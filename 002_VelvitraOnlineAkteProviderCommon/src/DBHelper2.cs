@@ -498,9 +498,13 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         #endregion
 
         #region Dateien und Diktate
-        public static string HistoryGetFileName(string strCs, int nHNr)
+        /// <summary>
+        /// Die Datei des Eintrags; mit einer BetNr (außer -1) nur aus den Akten dieses Beteiligten.
+        /// </summary>
+        public static string HistoryGetFileName(string strCs, int nHNr, int nBetNr)
         {
-            return RalmevoDBHelper.Scalar(strCs, "select DATEI from HISTORY where HNR=:1", nHNr) as string;
+            return RalmevoDBHelper.Scalar(strCs, "select DATEI from HISTORY where HNR=:1 and (:2 = -1 or AKTE in (select AKTE from AKTEBET where BETNR=:2))",
+                nHNr, nBetNr) as string;
         }
 
         public static string GetDiktatordner(string strCs, int nMaNr)

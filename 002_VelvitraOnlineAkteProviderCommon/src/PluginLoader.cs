@@ -60,7 +60,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon {
                             }
                         }
                     }
-                    catch (BadImageFormatException) {
+                    catch (Exception) {
+                        // keine oder nicht ladbare Assembly: die übrigen DLL werden weiter geprüft
                     }
                 }
             } catch { }

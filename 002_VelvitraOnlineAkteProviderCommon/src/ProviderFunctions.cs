@@ -150,6 +150,15 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		}
 
 		/// <summary>
+		/// Mitarbeiter und das Portal selbst sehen alle Akten, Beteiligte nur ihre eigenen.
+		/// </summary>
+		private static bool SeesAll(GenericCallData gcd)
+		{
+			LoginDataProv.eLoginType t = ((LoginDataProv)gcd.loginData).LoginType;
+			return t == LoginDataProv.eLoginType.Mitarbeiter || t == LoginDataProv.eLoginType.OnlineAkte || t == LoginDataProv.eLoginType.OnlineAkteVollzug;
+		}
+
+		/// <summary>
 		/// Legt einen neuen Mandanten an.
 		/// 
 		/// Argumente
@@ -841,6 +850,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			else
 			{
 				byte[] ar;
+				using (im)
 				using (MemoryStream ms = new MemoryStream())
 				{
 					System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
@@ -854,8 +864,20 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 		#region SQL für Plugins
 
+		/// <summary>
+		/// SQL für Plugins führen nur Mitarbeiter und das Portal selbst aus.
+		/// </summary>
+		private static void CheckSqlRights(GenericCallData gcd)
+		{
+			if (!SeesAll(gcd))
+			{
+				throw new AdvoNetCommon.AdvoNetException("Nur Mitarbeiter dürfen SQL-Anweisungen ausführen.", 101);
+			}
+		}
+
 		private object[] SqlBrowse(GenericCallData gcd, object[] oParams, ILogger logger)
 		{
+			CheckSqlRights(gcd);
 			if (null == oParams)
 			{
 				throw new ArgumentNullException(nameof(oParams));
@@ -879,6 +901,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 		private object[] SqlTable(GenericCallData gcd, object[] oParams, ILogger logger)
 		{
+			CheckSqlRights(gcd);
 			if (null == oParams)
 			{
 				throw new ArgumentNullException(nameof(oParams));
@@ -899,6 +922,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 		private object[] SqlDelete(GenericCallData gcd, object[] oParams, ILogger logger)
 		{
+			CheckSqlRights(gcd);
 			if (null == oParams)
 			{
 				throw new ArgumentNullException(nameof(oParams));
@@ -919,6 +943,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 		private object[] SqlAdd(GenericCallData gcd, object[] oParams, ILogger logger)
 		{
+			CheckSqlRights(gcd);
 			if (null == oParams)
 			{
 				throw new ArgumentNullException(nameof(oParams));
@@ -956,6 +981,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 		private object[] SqlEdit(GenericCallData gcd, object[] oParams, ILogger logger)
 		{
+			CheckSqlRights(gcd);
 			if (null == oParams)
 			{
 				throw new ArgumentNullException(nameof(oParams));
@@ -1201,7 +1227,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				}
 				if (bExtOk)
 				{
-					return new string[] { "Dateien dieses Typs dürfen nicht hochgeladen werden." }; // Error
+					return new string[] { null, "Dateien dieses Typs dürfen nicht hochgeladen werden." }; // Error
 				}
 			}
 
@@ -1336,7 +1362,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 			int nHistoryNr = Convert.ToInt32(strParams[0]);
 
-			string path = DBHelper2.HistoryGetFileName(gcd.ConnectionString, nHistoryNr);
+			string path = DBHelper2.HistoryGetFileName(gcd.ConnectionString, nHistoryNr, SeesAll(gcd) ? -1 : gcd.BetNr);
 
 			if (string.IsNullOrEmpty(path))
 			{
@@ -1350,7 +1376,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			Log(logger, gcd.loginData, string.Format("{0}: OpenDownloadFile: {1}", ((LoginDataProv)gcd.loginData).User, name));
 
 			string drive;
-			dir = gcd.Provider.ModifyPath(dir, out drive);
+			dir = Path.GetDirectoryName(gcd.Provider.ModifyFilePath(path, out drive));
 
 			int nSize;
 			string strMsg;

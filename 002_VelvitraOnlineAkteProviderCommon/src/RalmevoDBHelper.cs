@@ -188,6 +188,15 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         }
 
         /// <summary>
+        /// Ordner der Dateien aller Akten (Systemvariable Historie).
+        /// </summary>
+        public static string GetHistoryBaseDir(string strCs)
+        {
+            using (SqlBaseEnv env = new SqlBaseEnv(strCs))
+                return GetSystemVar(env, "Historie", 1);
+        }
+
+        /// <summary>
         /// Ordner der Dateien einer Akte (Systemvariable Historie, Aktennummer, Unterordner, Benutzer);
         /// null, wenn es ihn nicht gibt oder die BetNr (außer -1) nicht an der Akte beteiligt ist.
         /// </summary>

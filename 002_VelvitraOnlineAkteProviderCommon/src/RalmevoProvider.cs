@@ -197,6 +197,22 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         }
 
         /// <summary>
+        /// Wie ModifyPath, für Dateien der Akten: der Pfad muss im Ordner der Aktendateien (Systemvariable Historie) liegen.
+        /// </summary>
+        internal string ModifyFilePath(string strPath, out string strStandort)
+        {
+            string strBase = RalmevoDBHelper.GetHistoryBaseDir(_strConnectionString);
+            strBase = string.IsNullOrEmpty(strBase) ? null : Path.GetFullPath(strBase).TrimEnd('\\', '/');
+            string strFull = string.IsNullOrEmpty(strPath) ? string.Empty : Path.GetFullPath(strPath);
+            if (strBase == null || strFull.Length <= strBase.Length || !strFull.StartsWith(strBase, StringComparison.OrdinalIgnoreCase)
+                || (strFull[strBase.Length] != '\\' && strFull[strBase.Length] != '/'))
+            {
+                throw new AdvoNetException(string.Format("Die Datei {0} liegt nicht im Ordner der Akten.", strPath));
+            }
+            return ModifyPath(strPath, out strStandort);
+        }
+
+        /// <summary>
         /// Gibt die Versionsnummer des Servers zurück (aus der gestarteten Anwendung).
         /// </summary>
         /// <returns></returns>
@@ -311,7 +327,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         {
             int nBetrNr = GetBetNr(loginData);
             string strStandort;
-            strFileName = ModifyPath(strFileName, out strStandort);
+            strFileName = ModifyFilePath(strFileName, out strStandort);
 
             try
             {
@@ -352,7 +368,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             {
                 int nBetrNr = GetBetNr(loginData);
                 string strStandort;
-                strFileName =  ModifyPath(strFileName, out strStandort);
+                strFileName =  ModifyFilePath(strFileName, out strStandort);
 
                 fs = File.OpenRead(strFileName);
                 byte[] abData = new byte[nCount];
@@ -508,7 +524,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         {
             int nBetrNr = GetBetNr(loginData);
             string strStandort;
-            strFileName = ModifyPath(strFileName, out strStandort);
+            strFileName = ModifyFilePath(strFileName, out strStandort);
             try
             {
                 using (FileStream out1 = new FileStream(strFileName,
@@ -544,7 +560,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
         {
             int nBetrNr = GetBetNr(loginData);
             string strStandort;
-            strFileName = ModifyPath(strFileName, out strStandort);
+            strFileName = ModifyFilePath(strFileName, out strStandort);
             if (File.Exists(strFileName))
                 return false;
             try

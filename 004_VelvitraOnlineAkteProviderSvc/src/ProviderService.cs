@@ -419,6 +419,10 @@ namespace Velvitra.OnlineAkte.ProviderSvc
                         {
                             // do nothing, leave value as is
                         }
+                        catch (OverflowException)
+                        {
+                            // do nothing, leave value as is
+                        }
                     }
                 }
 
@@ -865,8 +869,8 @@ namespace Velvitra.OnlineAkte.ProviderSvc
                             }
                             foreach (DatabaseElement db2 in kanzlei.Databases)
                             {
-                                DataProvider.Instance.UnpublishDB(strKanzlei, DecryptPassword(kanzlei.Password), db2);
-                                providersWrongPassword.Remove(strKanzlei);
+                                DataProvider.Instance.UnpublishDB(kanzlei.Name, DecryptPassword(kanzlei.Password), db2);
+                                providersWrongPassword.Remove(kanzlei.Name);
                             }
                             ProviderConfiguration.Instance.Kanzleien.Remove(kanzlei.Name);
                             ProviderConfiguration.Instance.Save();
@@ -918,7 +922,7 @@ namespace Velvitra.OnlineAkte.ProviderSvc
                             {
                                 kanzlei.SetProperty(strParameter, strValue);
                                 EncryptPasswords(false);
-                                providersWrongPassword.Remove(strKanzlei);
+                                providersWrongPassword.Remove(kanzlei.Name);
                                 ProviderConfiguration.Instance.Save();
                             }
                         }
@@ -989,7 +993,7 @@ namespace Velvitra.OnlineAkte.ProviderSvc
                                 db = new DatabaseElement(strDb, strCs);
                                 kanzlei.Databases.Add(strDb, db);
                                 ProviderConfiguration.Instance.Save();
-                                DataProvider.PublishResult pr = DataProvider.Instance.PublishDB(strKanzlei, DecryptPassword(kanzlei.Password), db);
+                                DataProvider.PublishResult pr = DataProvider.Instance.PublishDB(kanzlei.Name, DecryptPassword(kanzlei.Password), db);
                                 if (DataProvider.PublishResult.Success != pr)
                                 {
                                     msgAns = Message.CreateErrorMsg("Die Datenbank wurde den Freigaben hinzugfügt, konnte aber nicht freigegeben werden. Prüfen Sie die onlineakte-Logdatei");
@@ -1013,7 +1017,7 @@ namespace Velvitra.OnlineAkte.ProviderSvc
 
                         lock (_oConfigLock)
                         {
-                            bool blUnpublished = DataProvider.Instance.UnpublishDB(strKanzlei, DecryptPassword(kanzlei.Password), db);
+                            bool blUnpublished = DataProvider.Instance.UnpublishDB(kanzlei.Name, DecryptPassword(kanzlei.Password), db);
                             kanzlei.Databases.Remove(strDb);
                             ProviderConfiguration.Instance.Save();
                             if (!blUnpublished)
@@ -1050,7 +1054,7 @@ namespace Velvitra.OnlineAkte.ProviderSvc
                     case "sendTestMail":
                         {
                             var kvp = ProviderConfiguration.Instance.Kanzleien.FirstOrDefault();
-                            var kz = kvp.Value;
+                            var kz = new KanzleiElement(kvp.Value.Name, kvp.Value.Password); // eine Kopie: die Konfiguration bleibt, wie sie ist
                             kz.EMailBcc = null;
                             kz.EMailAddress = e.Received.Parameters[0];
                             kz.EMailName = e.Received.Parameters[1];

@@ -57,6 +57,11 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             }
             catch (Exception e)
             {
+                if (fs != null)
+                {
+                    fs.Close();
+                    File.Delete(strFullName);
+                }
                 strError = "Fehler beim Anlegen der Datei: " + e.Message;
                 return null;
             }

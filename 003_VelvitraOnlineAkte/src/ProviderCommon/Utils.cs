@@ -139,7 +139,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
                     {
                         if (strBriefAnrede == "Sehr geehrte Frau*, sehr geehrter Herr*")
                         {
-                            strName = strName.Substring(9);
+                            if (strName.StartsWith("Eheleute "))
+                                strName = strName.Substring(9);
                             strBriefAnrede = "Sehr geehrte Frau " + strName + ",\r\nsehr geehrter Herr " + strName;
                         }
                         else
