@@ -1371,12 +1371,11 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 
 			string name = Path.GetFileName(path);
-			string dir = Path.GetDirectoryName(path);
 
 			Log(logger, gcd.loginData, string.Format("{0}: OpenDownloadFile: {1}", ((LoginDataProv)gcd.loginData).User, name));
 
 			string drive;
-			dir = Path.GetDirectoryName(gcd.Provider.ModifyFilePath(path, out drive));
+			string dir = Path.GetDirectoryName(gcd.Provider.ModifyFilePath(path, out drive));
 
 			int nSize;
 			string strMsg;
