@@ -46,10 +46,10 @@ namespace Tests
       Db.Seed();
       ProgDir = Path.Combine(Db.Dir, "prog");
       Directory.CreateDirectory(ProgDir);
-      foreach (string f in Directory.GetFiles(Built("004_VelvitraOnlineAkteProviderSvc")))
+      foreach (string f in Directory.GetFiles(Built("Velvitra.OnlineAkte.ProviderSvc")))
         File.Copy(f, Path.Combine(ProgDir, Path.GetFileName(f)));
       string strConfig = Path.Combine(ProgDir, "ProviderSvc.exe.config");
-      XDocument x = XDocument.Load(Path.Combine(Built("004_VelvitraOnlineAkteProviderSvc"), "../../../App.config"));
+      XDocument x = XDocument.Load(Path.Combine(Built("Velvitra.OnlineAkte.ProviderSvc"), "../../../App.config"));
       foreach (XElement e in x.Descendants("add"))
         e.SetAttributeValue("value", e.Attribute("key").Value == "RemotePort" ? RemotePort.ToString() : e.Attribute("key").Value == "EMailSmtpPassword" ? "smtp"
           : e.Attribute("key").Value == "LorroRenServer1" ? string.Format("tcp://127.0.0.1:{0}/OnlineAkteServer", PortalPort) : e.Attribute("value").Value);
