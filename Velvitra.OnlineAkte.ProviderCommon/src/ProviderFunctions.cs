@@ -117,8 +117,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 			else
 			{
-				object[] ar = PluginLoader.Instance.CallFunction(strFunc, gcd, oParams, logger);
-				return ar;
+				return PluginLoader.Instance.CallFunction(strFunc, gcd, oParams, logger);
 			}
 		}
 
@@ -135,8 +134,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 			else
 			{
-				string[] ar = PluginLoader.Instance.CallFunctionStr(strFunc, gcd, oParams, logger);
-				return ar;
+				return PluginLoader.Instance.CallFunctionStr(strFunc, gcd, oParams, logger);
 			}
 		}
 
@@ -154,7 +152,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		/// </summary>
 		private static bool SeesAll(GenericCallData gcd)
 		{
-			LoginDataProv.eLoginType t = ((LoginDataProv)gcd.loginData).LoginType;
+			LoginDataProv.eLoginType t = gcd.loginData.LoginType;
 			return t == LoginDataProv.eLoginType.Mitarbeiter || t == LoginDataProv.eLoginType.OnlineAkte || t == LoginDataProv.eLoginType.OnlineAkteVollzug;
 		}
 
@@ -340,10 +338,10 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 		private object[] GetTermine2(GenericCallData gcd, object[] oParams, ILogger logger)
 		{
-			string strUser = ((LoginDataProv)gcd.loginData).User;
+			string strUser = gcd.loginData.User;
 			try
 			{
-				if (((LoginDataProv)gcd.loginData).LoginType != LoginDataProv.eLoginType.Mitarbeiter)
+				if (gcd.loginData.LoginType != LoginDataProv.eLoginType.Mitarbeiter)
 				{
 					throw new InvalidOperationException("Diese Funktion ist nur für Mitarbeiter ausführbar.");
 				}
@@ -385,7 +383,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		{
 			try
 			{
-				if (((LoginDataProv)gcd.loginData).LoginType != LoginDataProv.eLoginType.Mitarbeiter)
+				if (gcd.loginData.LoginType != LoginDataProv.eLoginType.Mitarbeiter)
 				{
 					throw new InvalidOperationException("Diese Funktion ist nur für Mitarbeiter ausführbar.");
 				}
@@ -417,15 +415,15 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 					showExtraDataInTasks = true;
 				}
 
-				List<ParamFrist> lTasks = DBHelper2.GetToDos(gcd.ConnectionString, ((LoginDataProv)gcd.loginData).User, dtVon, dtBis, showDone, showPool
+				List<ParamFrist> lTasks = DBHelper2.GetToDos(gcd.ConnectionString, gcd.loginData.User, dtVon, dtBis, showDone, showPool
 					, showExtraDataInTasks);
 				string strTodos = CsUtils.ToXml(lTasks);
-				Log(logger, gcd.loginData, string.Format("{0}: GetToDos: {1} Aufgaben", ((LoginDataProv)gcd.loginData).User, lTasks.Count));
+				Log(logger, gcd.loginData, string.Format("{0}: GetToDos: {1} Aufgaben", gcd.loginData.User, lTasks.Count));
 				return new object[] { strTodos };
 			}
 			catch (Exception ex)
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: Fehler GetToDos: {1}", ((LoginDataProv)gcd.loginData).User, ex.Message));
+				Log(logger, gcd.loginData, string.Format("{0}: Fehler GetToDos: {1}", gcd.loginData.User, ex.Message));
 				throw;
 			}
 		}
@@ -446,8 +444,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			foreach (TERMINERow rowTermin in tab)
 			{
 				Log(logger, gcd.loginData, string.Format("{0}: AddTermin: {1} am {2} mit FRNR {3}",
-					((LoginDataProv)gcd.loginData).User, rowTermin.TEXT, rowTermin.DATUM, rowTermin.FRNR));
-				l.Add(RalmevoDBHelper.AddTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, rowTermin));
+					gcd.loginData.User, rowTermin.TEXT, rowTermin.DATUM, rowTermin.FRNR));
+				l.Add(RalmevoDBHelper.AddTermin(gcd.ConnectionString, gcd.BetNr, gcd.loginData, rowTermin));
 			}
 			return l.ToArray();
 		}
@@ -465,9 +463,9 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 
 			List<object> l = new List<object>();
-			l.Add(DBHelper2.AddTermin2(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, pt));
+			l.Add(DBHelper2.AddTermin2(gcd.ConnectionString, gcd.BetNr, gcd.loginData, pt));
 			Log(logger, gcd.loginData, string.Format("{0}: AddTermin2: {1} am {2} mit FRNR {3}",
-				((LoginDataProv)gcd.loginData).User, pt.Text, pt.Datum, l[0].ToString()));
+				gcd.loginData.User, pt.Text, pt.Datum, l[0].ToString()));
 			return l.ToArray();
 		}
 
@@ -485,8 +483,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 			List<object> l = new List<object>();
 			Log(logger, gcd.loginData, string.Format("{0}: AddToDo: {1} am {2} mit FRNR {3}",
-				((LoginDataProv)gcd.loginData).User, pf.Text, pf.Datum, pf.FrNr));
-			l.Add(DBHelper2.AddToDo(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, pf));
+				gcd.loginData.User, pf.Text, pf.Datum, pf.FrNr));
+			l.Add(DBHelper2.AddToDo(gcd.ConnectionString, gcd.BetNr, gcd.loginData, pf));
 			return l.ToArray();
 		}
 
@@ -504,8 +502,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			foreach (TERMINERow rowTermin in tab)
 			{
 				Log(logger, gcd.loginData, string.Format("{0}: ModifyTermin: {1} am {2} mit FRNR {3}",
-				((LoginDataProv)gcd.loginData).User, rowTermin.TEXT, rowTermin.DATUM, rowTermin.FRNR));
-				RalmevoDBHelper.ModifyTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, rowTermin);
+				gcd.loginData.User, rowTermin.TEXT, rowTermin.DATUM, rowTermin.FRNR));
+				RalmevoDBHelper.ModifyTermin(gcd.ConnectionString, gcd.BetNr, gcd.loginData, rowTermin);
 			}
 
 			return null;
@@ -523,8 +521,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				throw new ArgumentException("Argument vom Typ ParamTermin erwartet.", "oParams");
 			}
 			Log(logger, gcd.loginData, string.Format("{0}: ModifyTermin2: {1} am {2} mit FRNR {3}",
-				((LoginDataProv)gcd.loginData).User, pt.Text, pt.Datum, pt.FrNr));
-			DBHelper2.ModifyTermin2(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, pt);
+				gcd.loginData.User, pt.Text, pt.Datum, pt.FrNr));
+			DBHelper2.ModifyTermin2(gcd.ConnectionString, gcd.BetNr, gcd.loginData, pt);
 			return null;
 		}
 
@@ -540,8 +538,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				throw new ArgumentException("Argument vom Typ ParamFrist erwartet.", "oParams");
 			}
 			Log(logger, gcd.loginData, string.Format("{0}: ModifyToDo: {1} am {2} mit FRNR {3}",
-					((LoginDataProv)gcd.loginData).User, pf.Text, pf.Datum, pf.FrNr));
-			DBHelper2.ModifyToDo(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, pf);
+					gcd.loginData.User, pf.Text, pf.Datum, pf.FrNr));
+			DBHelper2.ModifyToDo(gcd.ConnectionString, gcd.BetNr, gcd.loginData, pf);
 			return null;
 		}
 
@@ -560,7 +558,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			DBHelper2.eAktenStatus status = (DBHelper2.eAktenStatus)Enum.Parse(typeof(DBHelper2.eAktenStatus), oParams[1] as string);
 
 			List<ParamAkte> lAkten = DBHelper2.GetAkten(gcd.ConnectionString, gcd.BetNr, wildcard
-				, ((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mitarbeiter, status);
+				, gcd.loginData.LoginType == LoginDataProv.eLoginType.Mitarbeiter, status);
 			if (logger.LogLevel <= eLogLevel.debug)
 			{
 				logger.Log($"Ergebnis der Aktensuche nach \"{wildcard}\"", eLogLevel.debug);
@@ -584,16 +582,16 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			{
 				if (!string.IsNullOrEmpty(kanzleiConfig.UploadFileTypes))
 				{
-					strRechteKanzlei = "UploadFileTypes_" + kanzleiConfig.UploadFileTypes;
+					strRechteKanzlei = CsUtils.UploadFileTypesPrefix + kanzleiConfig.UploadFileTypes;
 				}
 			}
 
 
-			if (((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mandant)
+			if (gcd.loginData.LoginType == LoginDataProv.eLoginType.Mandant)
 			{
 				arRechte = DBHelper2.GetMandantenRechte(gcd.ConnectionString, gcd.BetNr);
 			}
-			else if (((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mitarbeiter)
+			else if (gcd.loginData.LoginType == LoginDataProv.eLoginType.Mitarbeiter)
 			{
 				arRechte = DBHelper2.GetRechte(gcd.ConnectionString, gcd.BetNr);
 			}
@@ -659,8 +657,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				throw new ArgumentNullException("oParams");
 			}
 			int nFrNr = (int)oParams[0];
-			Log(logger, gcd.loginData, string.Format("{0}: FillTermin: mit FRNR {1}", ((LoginDataProv)gcd.loginData).User, nFrNr));
-			return new object[] { RalmevoDBHelper.FillTermin(gcd.ConnectionString, gcd.BetNr, (LoginDataProv)gcd.loginData, nFrNr) };
+			Log(logger, gcd.loginData, string.Format("{0}: FillTermin: mit FRNR {1}", gcd.loginData.User, nFrNr));
+			return new object[] { RalmevoDBHelper.FillTermin(gcd.ConnectionString, gcd.BetNr, gcd.loginData, nFrNr) };
 		}
 
 		private object[] FillToDo(GenericCallData gcd, object[] oParams, ILogger logger)
@@ -670,7 +668,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				throw new ArgumentNullException("oParams");
 			}
 			int nFrNr = (int)oParams[0];
-			Log(logger, gcd.loginData, string.Format("{0}: FillToDo: mit FRNR {1}", ((LoginDataProv)gcd.loginData).User, nFrNr));
+			Log(logger, gcd.loginData, string.Format("{0}: FillToDo: mit FRNR {1}", gcd.loginData.User, nFrNr));
 
 
 			KanzleiElement kanzleiConfig = ProviderConfiguration.Instance.Kanzleien[gcd.loginData.Kanzlei];
@@ -683,7 +681,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 
 
-			string strRes = CsUtils.ToXml(DBHelper2.FillToDo(gcd.ConnectionString, nFrNr, ((LoginDataProv)gcd.loginData).User, showExtra));
+			string strRes = CsUtils.ToXml(DBHelper2.FillToDo(gcd.ConnectionString, nFrNr, gcd.loginData.User, showExtra));
 			return new object[] { strRes };
 		}
 
@@ -694,7 +692,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				throw new ArgumentNullException("oParams");
 			}
 			int nFrNr = (int)oParams[0];
-			Log(logger, gcd.loginData, string.Format("{0}: FillTermin2: mit FRNR {1}", ((LoginDataProv)gcd.loginData).User, nFrNr));
+			Log(logger, gcd.loginData, string.Format("{0}: FillTermin2: mit FRNR {1}", gcd.loginData.User, nFrNr));
 			string strRet = CsUtils.ToXml(DBHelper2.FillTermin2(gcd.ConnectionString, nFrNr));
 			return new object[] { strRet };
 		}
@@ -706,8 +704,8 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				throw new ArgumentNullException("oParams");
 			}
 			int nFrNr = (int)oParams[0];
-			Log(logger, gcd.loginData, string.Format("{0}: DeleteToDo: mit FRNR {1}", ((LoginDataProv)gcd.loginData).User, nFrNr));
-			DBHelper2.DeleteToDo(gcd.loginData, nFrNr, ((LoginDataProv)gcd.loginData).User);
+			Log(logger, gcd.loginData, string.Format("{0}: DeleteToDo: mit FRNR {1}", gcd.loginData.User, nFrNr));
+			DBHelper2.DeleteToDo(gcd.loginData, nFrNr, gcd.loginData.User);
 			return new object[0];
 		}
 
@@ -716,7 +714,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			string[] ar = DBHelper2.GetMitarbeiter(gcd.ConnectionString);
 
 			string strRet = CsUtils.ToXml(ar);
-			Log(logger, gcd.loginData, string.Format("{0}: GetMitarbeiter: {1} Mitarbeiter gefunden", ((LoginDataProv)gcd.loginData).User, ar.GetLength(0)));
+			Log(logger, gcd.loginData, string.Format("{0}: GetMitarbeiter: {1} Mitarbeiter gefunden", gcd.loginData.User, ar.GetLength(0)));
 			return new object[] { strRet };
 		}
 
@@ -729,16 +727,16 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				nRet = Convert.ToInt32(nDauer);
 			}
 			string strRet = CsUtils.ToXml(nRet);
-			Log(logger, gcd.loginData, string.Format("{0}: GetTerminDauer: {1} Minuten", ((LoginDataProv)gcd.loginData).User, nRet));
+			Log(logger, gcd.loginData, string.Format("{0}: GetTerminDauer: {1} Minuten", gcd.loginData.User, nRet));
 			return new object[] { strRet };
 		}
 
 		private object[] GetKuerzel(GenericCallData gcd, object[] oParams, ILogger logger)
 		{
-			string strKuerzel = DBHelper2.GetKuerzel(gcd.ConnectionString, ((LoginDataProv)gcd.loginData).User);
+			string strKuerzel = DBHelper2.GetKuerzel(gcd.ConnectionString, gcd.loginData.User);
 
 			string strRet = CsUtils.ToXml(strKuerzel);
-			Log(logger, gcd.loginData, string.Format("{0}: GetKuerzel: {1}", ((LoginDataProv)gcd.loginData).User, strKuerzel));
+			Log(logger, gcd.loginData, string.Format("{0}: GetKuerzel: {1}", gcd.loginData.User, strKuerzel));
 			return new object[] { strRet };
 		}
 
@@ -747,7 +745,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			List<ParamMitarbeiter> lMaForTermine = DBHelper2.GetMaForTermine(gcd.ConnectionString);
 
 			string strRet = CsUtils.ToXml(lMaForTermine);
-			Log(logger, gcd.loginData, string.Format("{0}: GetMaForTermine: {1}", ((LoginDataProv)gcd.loginData).User, lMaForTermine.Count));
+			Log(logger, gcd.loginData, string.Format("{0}: GetMaForTermine: {1}", gcd.loginData.User, lMaForTermine.Count));
 			return new object[] { strRet };
 		}
 
@@ -760,10 +758,10 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			int nAkteNr = (int)oParams[0];
 
 			List<ParamHistory> lHistory = DBHelper2.GetHistory(gcd.ConnectionString, nAkteNr
-				, ((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -10);
+				, gcd.loginData.LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -10);
 
 			string strRet = CsUtils.ToXml(lHistory);
-			Log(logger, gcd.loginData, string.Format("{0}: GetHistory: {1}", ((LoginDataProv)gcd.loginData).User, lHistory.Count));
+			Log(logger, gcd.loginData, string.Format("{0}: GetHistory: {1}", gcd.loginData.User, lHistory.Count));
 			return new object[] { strRet };
 		}
 
@@ -771,19 +769,19 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		{
 			try
 			{
-				if (((LoginDataProv)gcd.loginData).LoginType != LoginDataProv.eLoginType.Mitarbeiter)
+				if (gcd.loginData.LoginType != LoginDataProv.eLoginType.Mitarbeiter)
 				{
 					throw new InvalidOperationException("Diese Funktion ist nur für Mitarbeiter ausführbar.");
 				}
 				List<ParamEingangspost> lEingangspost = DBHelper2.GetEingangspost(gcd.ConnectionString, gcd.BetNr);
 
 				string strRet = CsUtils.ToXml(lEingangspost);
-				Log(logger, gcd.loginData, string.Format("{0}: GetEingangspost: {1}", ((LoginDataProv)gcd.loginData).User, lEingangspost.Count));
+				Log(logger, gcd.loginData, string.Format("{0}: GetEingangspost: {1}", gcd.loginData.User, lEingangspost.Count));
 				return new object[] { strRet };
 			}
 			catch (Exception ex)
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: Fehler GetEingangspost: {1}", ((LoginDataProv)gcd.loginData).User, ex.Message));
+				Log(logger, gcd.loginData, string.Format("{0}: Fehler GetEingangspost: {1}", gcd.loginData.User, ex.Message));
 				throw;
 			}
 		}
@@ -792,19 +790,19 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		{
 			try
 			{
-				if (((LoginDataProv)gcd.loginData).LoginType != LoginDataProv.eLoginType.Mandant)
+				if (gcd.loginData.LoginType != LoginDataProv.eLoginType.Mandant)
 				{
 					throw new InvalidOperationException("Diese Funktion ist nur für Mandanten ausführbar.");
 				}
 				List<ParamUnreadHistory> lUnreadHistory = DBHelper2.GetUnreadHistory(gcd.ConnectionString, gcd.BetNr);
 
 				string strRet = CsUtils.ToXml(lUnreadHistory);
-				Log(logger, gcd.loginData, string.Format("{0}: GetUnreadHistory: {1}", ((LoginDataProv)gcd.loginData).User, lUnreadHistory.Count));
+				Log(logger, gcd.loginData, string.Format("{0}: GetUnreadHistory: {1}", gcd.loginData.User, lUnreadHistory.Count));
 				return new object[] { strRet };
 			}
 			catch (Exception ex)
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: Fehler GetUnreadHistory: {1}", ((LoginDataProv)gcd.loginData).User, ex.Message));
+				Log(logger, gcd.loginData, string.Format("{0}: Fehler GetUnreadHistory: {1}", gcd.loginData.User, ex.Message));
 				throw;
 			}
 		}
@@ -828,7 +826,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 			bool Ok = DBHelper2.HistoryEntryRead(gcd.ConnectionString, nAkteNr, nHNr, strPath);
 
-			Log(logger, gcd.loginData, string.Format("{0}: HistoryEntryRead: {1} {2} {3}", ((LoginDataProv)gcd.loginData).User, nAkteNr, nHNr, strPath));
+			Log(logger, gcd.loginData, string.Format("{0}: HistoryEntryRead: {1} {2} {3}", gcd.loginData.User, nAkteNr, nHNr, strPath));
 			return new object[] { Ok };
 		}
 
@@ -842,7 +840,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			catch
 			{
 			}
-			Log(logger, gcd.loginData, string.Format("{0}: GetLogo", ((LoginDataProv)gcd.loginData).User));
+			Log(logger, gcd.loginData, string.Format("{0}: GetLogo", gcd.loginData.User));
 			if (null == im)
 			{
 				return new object[1];
@@ -871,7 +869,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 		{
 			if (!SeesAll(gcd))
 			{
-				throw new AdvoNetCommon.AdvoNetException("Nur Mitarbeiter dürfen SQL-Anweisungen ausführen.", 101);
+				throw new AdvoNetCommon.AdvoNetException("Nur Mitarbeiter dürfen SQL-Anweisungen ausführen.", CsUtils.ErrLogin);
 			}
 		}
 
@@ -1019,7 +1017,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 						css = txtReader.ReadToEnd();
 					}
 				}
-				Log(logger, gcd.loginData, string.Format("{0}: GetCssStr", ((LoginDataProv)gcd.loginData).User));
+				Log(logger, gcd.loginData, string.Format("{0}: GetCssStr", gcd.loginData.User));
 			}
 			catch (FileNotFoundException)
 			{
@@ -1031,12 +1029,12 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 			catch (IOException ex)
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: GetCssStr IO-Fehler: {1}", ((LoginDataProv)gcd.loginData).User, ex.Message));
+				Log(logger, gcd.loginData, string.Format("{0}: GetCssStr IO-Fehler: {1}", gcd.loginData.User, ex.Message));
 				return new string[1];
 			}
 			catch (Exception ex)
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: GetCssStr Fehler: {1}", ((LoginDataProv)gcd.loginData).User, ex.Message));
+				Log(logger, gcd.loginData, string.Format("{0}: GetCssStr Fehler: {1}", gcd.loginData.User, ex.Message));
 				err = ex.Message;
 			}
 			if (string.IsNullOrEmpty(css))
@@ -1076,7 +1074,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			if (string.IsNullOrEmpty(statusbeschreibung))
 				statusbeschreibung = "bereit zur Bearbeitung";
 
-			Log(logger, gcd.loginData, string.Format("{0}: NewDictation: {1}", ((LoginDataProv)gcd.loginData).User, path));
+			Log(logger, gcd.loginData, string.Format("{0}: NewDictation: {1}", gcd.loginData.User, path));
 			try
 			{
 				int nNr = DBHelper2.DictateInsert(gcd.ConnectionString, gcd.BetNr, nAkteNr, strVon_mit_dos, path, nAnz, typ, statusbeschreibung);
@@ -1104,7 +1102,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 			ParamBuchung buchung = CsUtils.FromXml(strParams[0], typeof(ParamBuchung)) as ParamBuchung;
 
-			Log(logger, gcd.loginData, string.Format("{0}: AddBuchung: Akte {1}, Text {2}, Betrag {3}", ((LoginDataProv)gcd.loginData).User, buchung.Akte, buchung.Text, buchung.Betrag));
+			Log(logger, gcd.loginData, string.Format("{0}: AddBuchung: Akte {1}, Text {2}, Betrag {3}", gcd.loginData.User, buchung.Akte, buchung.Text, buchung.Betrag));
 			try
 			{
 				int nNr = DBHelper2.AddBuchung(gcd.ConnectionString, buchung);
@@ -1128,10 +1126,10 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			string strFName = Path.GetFileName(strParams[1]);
 			int nSize = Convert.ToInt32(strParams[2]);
 
-			Log(logger, gcd.loginData, string.Format("{0}: CreateFile: {1}", ((LoginDataProv)gcd.loginData).User, strFName));
+			Log(logger, gcd.loginData, string.Format("{0}: CreateFile: {1}", gcd.loginData.User, strFName));
 
 			string strDir = RalmevoDBHelper.GetHistoryDir(gcd.ConnectionString, nAkteNr, null, null
-				, ((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -1);
+				, gcd.loginData.LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -1);
 
 			if (string.IsNullOrEmpty(strDir))
 			{
@@ -1176,7 +1174,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			else
 			{
 				Log(logger, gcd.loginData, string.Format("\t{0}", strFileName));
-				return new string[] { strFileName, ((FileManagerBase)UploadFileManager.Instance).GetFileName(strFileName) };
+				return new string[] { strFileName, UploadFileManager.Instance.GetFileName(strFileName) };
 			}
 		}
 
@@ -1193,10 +1191,10 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			int nSize = Convert.ToInt32(strParams[2]);
 			string strDir2 = Path.GetFileName(strParams[3]);
 
-			Log(logger, gcd.loginData, string.Format("{0}: CreateFileGuid: {1} {2}", ((LoginDataProv)gcd.loginData).User, strFName, strDir2));
+			Log(logger, gcd.loginData, string.Format("{0}: CreateFileGuid: {1} {2}", gcd.loginData.User, strFName, strDir2));
 
 			string strDir = RalmevoDBHelper.GetHistoryDir(gcd.ConnectionString, nAkteNr, null, null
-				, ((LoginDataProv)gcd.loginData).LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -1);
+				, gcd.loginData.LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -1);
 
 			if (string.IsNullOrEmpty(strDir))
 			{
@@ -1246,15 +1244,15 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			else
 			{
 				Log(logger, gcd.loginData, string.Format("\t{0}", strDir2));
-				return new string[] { ((FileManagerBase)UploadFileManager.Instance).GetFileName(strDir2) };
+				return new string[] { UploadFileManager.Instance.GetFileName(strDir2) };
 			}
 		}
 
 		private string[] CreateDictationStr(GenericCallData gcd, string[] strParams, ILogger logger)
 		{
-			if (LoginDataProv.eLoginType.Mitarbeiter != ((LoginDataProv)gcd.loginData).LoginType)
+			if (LoginDataProv.eLoginType.Mitarbeiter != gcd.loginData.LoginType)
 			{
-				throw new AdvoNetCommon.AdvoNetException("Nur Mitarbeiter dürfen eine Diktat anlegen.", 101);
+				throw new AdvoNetCommon.AdvoNetException("Nur Mitarbeiter dürfen eine Diktat anlegen.", CsUtils.ErrLogin);
 			}
 			if (null == strParams)
 			{
@@ -1264,7 +1262,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			string strFName = Path.GetFileName(strParams[0]);
 			int nSize = Convert.ToInt32(strParams[1]);
 
-			Log(logger, gcd.loginData, string.Format("{0}: CreateDictation: {1}", ((LoginDataProv)gcd.loginData).User, strFName));
+			Log(logger, gcd.loginData, string.Format("{0}: CreateDictation: {1}", gcd.loginData.User, strFName));
 
 			string strDir = DBHelper2.GetDiktatordner(gcd.ConnectionString, gcd.BetNr);
 
@@ -1285,7 +1283,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			else
 			{
 				Log(logger, gcd.loginData, string.Format("\t{0}", strFileName));
-				return new string[] { strFileName, ((FileManagerBase)UploadFileManager.Instance).GetFileName(strFileName) };
+				return new string[] { strFileName, UploadFileManager.Instance.GetFileName(strFileName) };
 			}
 		}
 
@@ -1298,12 +1296,12 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 
 			string strHandle = strParams[0];
-			string strFName = ((FileManagerBase)UploadFileManager.Instance).GetFileName(strHandle);
+			string strFName = UploadFileManager.Instance.GetFileName(strHandle);
 
 			if (!string.IsNullOrEmpty(strFName))
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: CloseFile: {1}", ((LoginDataProv)gcd.loginData).User, strFName));
-				((FileManagerBase)UploadFileManager.Instance).Close(strHandle);
+				Log(logger, gcd.loginData, string.Format("{0}: CloseFile: {1}", gcd.loginData.User, strFName));
+				UploadFileManager.Instance.Close(strHandle);
 				return new string[] { strFName };
 			}
 			else
@@ -1319,7 +1317,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			}
 
 			string strHandle = strParams[0];
-			Log(logger, gcd.loginData, string.Format("{0}: DeleteFile: {1}", ((LoginDataProv)gcd.loginData).User, strHandle));
+			Log(logger, gcd.loginData, string.Format("{0}: DeleteFile: {1}", gcd.loginData.User, strHandle));
 			if (!UploadFileManager.Instance.DeleteFile(strHandle))
 			{
 				return new string[] { "Die Datei konnte nicht gelöscht werden." };
@@ -1337,7 +1335,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			string strHandle = oParams[0] as string;
 			byte[] arData = oParams[1] as byte[];
 
-			Log(logger, gcd.loginData, string.Format("{0}: WriteToFile {1} Länge {2}", ((LoginDataProv)gcd.loginData).User, strHandle, arData.Length));
+			Log(logger, gcd.loginData, string.Format("{0}: WriteToFile {1} Länge {2}", gcd.loginData.User, strHandle, arData.Length));
 
 			try
 			{
@@ -1366,13 +1364,13 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 
 			if (string.IsNullOrEmpty(path))
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: OpenDownloadFile: HNr nicht gefunden", ((LoginDataProv)gcd.loginData).User));
+				Log(logger, gcd.loginData, string.Format("{0}: OpenDownloadFile: HNr nicht gefunden", gcd.loginData.User));
 				return new string[] { "", "0", "" };
 			}
 
 			string name = Path.GetFileName(path);
 
-			Log(logger, gcd.loginData, string.Format("{0}: OpenDownloadFile: {1}", ((LoginDataProv)gcd.loginData).User, name));
+			Log(logger, gcd.loginData, string.Format("{0}: OpenDownloadFile: {1}", gcd.loginData.User, name));
 
 			string drive;
 			string dir = Path.GetDirectoryName(gcd.Provider.ModifyFilePath(path, out drive));
@@ -1417,7 +1415,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			string strFName = DownloadFileManager.Instance.GetFileName(strHandle);
 			if (!string.IsNullOrEmpty(strFName))
 			{
-				Log(logger, gcd.loginData, string.Format("{0}: CloseFile: {1}", ((LoginDataProv)gcd.loginData).User, strFName));
+				Log(logger, gcd.loginData, string.Format("{0}: CloseFile: {1}", gcd.loginData.User, strFName));
 				DownloadFileManager.Instance.Close(strHandle);
 				return new string[0];
 			}

@@ -145,7 +145,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             if (nBetNr == -1)
             {
                 Log(string.Format("{0}: Falscher Name oder falsches Kennwort bei Anmeldeversuch als {1}", loginData.User, loginData.LoginType));
-                throw new AdvoNetException("Falscher Name oder falsches Kennwort", 101);
+                throw new AdvoNetException("Falscher Name oder falsches Kennwort", CsUtils.ErrLogin);
             }
             return nBetNr;
         }

@@ -18,7 +18,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             // verschlüsseln
             for (int i = bufPassword.GetLowerBound(0); i <= bufPassword.GetUpperBound(0); i++)
             {
-                nVal = (int)bufPassword[i] + 3 * (i + 1);
+                nVal = bufPassword[i] + 3 * (i + 1);
                 if (nVal > 255) nVal -= 256;
                 bufPassword[i] = (byte)nVal;
 
@@ -51,7 +51,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
             }
             for (int i = bufEncrypted.GetLowerBound(0); i <= bufEncrypted.GetUpperBound(0); i++)
             {
-                nVal = (int)bufEncrypted[i] - 3 * (i + 1);
+                nVal = bufEncrypted[i] - 3 * (i + 1);
                 if (nVal < 0) nVal += 256;
                 bufEncrypted[i] = (byte)nVal;
 
