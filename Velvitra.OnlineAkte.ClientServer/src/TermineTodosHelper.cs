@@ -165,7 +165,7 @@ namespace Velvitra.OnlineAkte.ClientServer
 
       if (pt.Erinnerung == 1)
       {
-        if ((pt.ErinnerungsDatum > DateTime.MinValue) && (pt.ErinnerungsDauer == new TimeSpan(0, 0, 0)))
+        if ((pt.ErinnerungsDatum > DateTime.MinValue) && (pt.ErinnerungsDauer == TimeSpan.Zero))
         {
           // Example: a start of 10:00 and a reminder date of 09:15 give 45 minutes; a gap over
           // 23:59 leaves the duration at zero.
@@ -176,7 +176,7 @@ namespace Velvitra.OnlineAkte.ClientServer
             pt.ErinnerungsDauerTicks = ts.Ticks;
           }
         }
-        else if ((pt.ErinnerungsDatum == DateTime.MinValue) && (pt.ErinnerungsDauer != new TimeSpan(0, 0, 0)))
+        else if ((pt.ErinnerungsDatum == DateTime.MinValue) && (pt.ErinnerungsDauer != TimeSpan.Zero))
         {
           pt.ErinnerungsDatum = pt.Datum.Subtract(pt.ErinnerungsDauer);
         }
@@ -221,7 +221,7 @@ namespace Velvitra.OnlineAkte.ClientServer
 
           // A span of ErneutErinnern minutes; it sets the length of both travel entries and how
           // far the preparation entry moves earlier when outbound travel is shown.
-          TimeSpan ErinnerungsDauer = new TimeSpan( 0, pt.ErneutErinnern, 0 );
+          TimeSpan tsFahrzeit = new TimeSpan( 0, pt.ErneutErinnern, 0 );
 
           // VorbereitungsDauer if positive, else ErinnerungsDauer for Vortermin 1 when it is at
           // least one minute, else zero, which adds no preparation entry.
@@ -229,7 +229,7 @@ namespace Velvitra.OnlineAkte.ClientServer
               ? pt.VorbereitungsDauer
               : (((pt.Vortermin == 1) && (pt.ErinnerungsDauer >= new TimeSpan(0, 1, 0)))
                   ? pt.ErinnerungsDauer
-                  : new TimeSpan(0));
+                  : TimeSpan.Zero);
 
           if (tsVorbereitung.TotalMinutes > 0)
           { // Vorbereitungszeit
@@ -242,9 +242,9 @@ namespace Velvitra.OnlineAkte.ClientServer
             // gives 09:30 to 10:00.
             if ((pt.FahrtAnzeigen == 1) || (pt.FahrtAnzeigen == 3))
             { // Hinfahrt
-              ptVis.Datum = pt.Datum.Subtract(tsVorbereitung).Subtract(ErinnerungsDauer);
-              ptVis.DatumBis = pt.Datum.Subtract(ErinnerungsDauer).Date;
-              ptVis.UhrzeitBis = (pt.Datum.Subtract(ErinnerungsDauer)).TimeOfDay;
+              ptVis.Datum = pt.Datum.Subtract(tsVorbereitung).Subtract(tsFahrzeit);
+              ptVis.DatumBis = pt.Datum.Subtract(tsFahrzeit).Date;
+              ptVis.UhrzeitBis = (pt.Datum.Subtract(tsFahrzeit)).TimeOfDay;
             }
             else
             {
@@ -266,7 +266,7 @@ namespace Velvitra.OnlineAkte.ClientServer
             ptVis.ZuletztGeaendertAm = pt.ZuletztGeaendertAm;
             // Outbound travel ends at the appointment start and begins the travel span before it,
             // 09:15 to 10:00 in the example above.
-            ptVis.Datum = pt.Datum.Subtract(ErinnerungsDauer);
+            ptVis.Datum = pt.Datum.Subtract(tsFahrzeit);
             ptVis.DatumBis = pt.Datum.Date;
             ptVis.UhrzeitBis = pt.Datum.TimeOfDay;
             ptVis.Text = "Hinfahrt nach " + pt.OrtFahrzeit;
@@ -279,7 +279,7 @@ namespace Velvitra.OnlineAkte.ClientServer
           }
 
           if ((pt.FahrtAnzeigen == 2) || (pt.FahrtAnzeigen == 3))
-          { // Rūckfahrt
+          { // Rückfahrt
             ParamTermin ptVis = new ParamTermin();
             ptVis.FrNr = pt.FrNr - RUECKFAHRT;
             ptVis.ZuletztGeaendertAm = pt.ZuletztGeaendertAm;
@@ -287,8 +287,8 @@ namespace Velvitra.OnlineAkte.ClientServer
             // there and rolls the date past midnight, so an end at 23:30 with 45 minutes of travel
             // finishes at 00:15 the next day.
             ptVis.Datum = CombineDateTime(pt.DatumBis, pt.UhrzeitBis, DateTimeKind.Utc);
-            ptVis.UhrzeitBis = ptVis.Datum.Add(ErinnerungsDauer).TimeOfDay;
-            ptVis.DatumBis = ptVis.Datum.Add(ErinnerungsDauer).Date;
+            ptVis.UhrzeitBis = ptVis.Datum.Add(tsFahrzeit).TimeOfDay;
+            ptVis.DatumBis = ptVis.Datum.Add(tsFahrzeit).Date;
             ptVis.Text = "Rückfahrt von " + pt.OrtFahrzeit;
             ptVis.Raum = pt.Raum;
             ptVis.Dauertermin = pt.Dauertermin;

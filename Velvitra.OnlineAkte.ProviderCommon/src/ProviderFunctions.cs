@@ -1144,7 +1144,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				arExt = kanzleiConfig.UploadFileTypes.ToLower().Split(' ');
 
 				string strExt = System.IO.Path.GetExtension(strFName);
-				bool bExtOk = true;
+				bool bExtDenied = true;
 				if (strExt != null)
 				{
 					strExt = strExt.ToLower().TrimStart('.');
@@ -1153,11 +1153,11 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 					{
 						if (x == strExt)
 						{
-							bExtOk = false;
+							bExtDenied = false;
 						}
 					}
 				}
-				if (bExtOk)
+				if (bExtDenied)
 				{
 					return new string[] { "Dateien dieses Typs dürfen nicht hochgeladen werden." }; // Error
 				}
@@ -1189,9 +1189,9 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			int nAkteNr = Convert.ToInt32(strParams[0]);
 			string strFName = Path.GetFileName(strParams[1]);
 			int nSize = Convert.ToInt32(strParams[2]);
-			string strDir2 = Path.GetFileName(strParams[3]);
+			string strGuid = Path.GetFileName(strParams[3]);
 
-			Log(logger, gcd.loginData, string.Format("{0}: CreateFileGuid: {1} {2}", gcd.loginData.User, strFName, strDir2));
+			Log(logger, gcd.loginData, string.Format("{0}: CreateFileGuid: {1} {2}", gcd.loginData.User, strFName, strGuid));
 
 			string strDir = RalmevoDBHelper.GetHistoryDir(gcd.ConnectionString, nAkteNr, null, null
 				, gcd.loginData.LoginType == LoginDataProv.eLoginType.Mandant ? gcd.BetNr : -1);
@@ -1210,7 +1210,7 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 				arExt = kanzleiConfig.UploadFileTypes.ToLower().Split(' ');
 
 				string strExt = System.IO.Path.GetExtension(strFName);
-				bool bExtOk = true;
+				bool bExtDenied = true;
 				if (strExt != null)
 				{
 					strExt = strExt.ToLower().TrimStart('.');
@@ -1219,11 +1219,11 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 					{
 						if (x == strExt)
 						{
-							bExtOk = false;
+							bExtDenied = false;
 						}
 					}
 				}
-				if (bExtOk)
+				if (bExtDenied)
 				{
 					return new string[] { null, "Dateien dieses Typs dürfen nicht hochgeladen werden." }; // Error
 				}
@@ -1234,17 +1234,17 @@ namespace Velvitra.OnlineAkte.ProviderCommon
 			strDir = gcd.Provider.ModifyPath(strDir, out drive);
 
 			string msg;
-			strDir2 = UploadFileManager.Instance.NewFile(strFName, strDir, nSize, strDir2, out msg);
+			strGuid = UploadFileManager.Instance.NewFile(strFName, strDir, nSize, strGuid, out msg);
 
-			if (string.IsNullOrEmpty(strDir2))
+			if (string.IsNullOrEmpty(strGuid))
 			{
 				Log(logger, gcd.loginData, string.Format("\tFehler: {0}", msg));
 				return new string[0];
 			}
 			else
 			{
-				Log(logger, gcd.loginData, string.Format("\t{0}", strDir2));
-				return new string[] { UploadFileManager.Instance.GetFileName(strDir2) };
+				Log(logger, gcd.loginData, string.Format("\t{0}", strGuid));
+				return new string[] { UploadFileManager.Instance.GetFileName(strGuid) };
 			}
 		}
 

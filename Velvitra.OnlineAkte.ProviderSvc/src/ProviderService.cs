@@ -349,25 +349,25 @@ namespace Velvitra.OnlineAkte.ProviderSvc
 
         void onlineAkte_NewHistoryEntry(object sender, RalmevoProvider.AddedToHistoryEventArgs e)
         {
-            RalmevoProvider ao = sender as RalmevoProvider;
+            RalmevoProvider provider = sender as RalmevoProvider;
             IKanzleiData kz = null;
             string strAddress = null;
-            if (ao != null && ProviderConfiguration.Instance.Kanzleien.ContainsKey(ao.Kanzlei))
+            if (provider != null && ProviderConfiguration.Instance.Kanzleien.ContainsKey(provider.Kanzlei))
             {
-                kz = ProviderConfiguration.Instance.Kanzleien[ao.Kanzlei];
+                kz = ProviderConfiguration.Instance.Kanzleien[provider.Kanzlei];
                 strAddress = kz.EMailForUpload;
             }
             if (kz == null || string.IsNullOrEmpty(strAddress)) return;
             EMail email = new EMail();
             email.Kanzlei = kz;
             email.Address = strAddress;
-            email.Database = ao.Database;
+            email.Database = provider.Database;
 
             string body, subject;
             if (!String.IsNullOrEmpty(e.File))
             {
                 subject = string.Format("Datei-Upload in onlineakte für Kanzlei {0}",
-                        ao.Kanzlei);
+                        provider.Kanzlei);
                 body = string.Format(
                           "Benutzer {0} hat die Datei {1} am {2} um {3} in der Akte {4} {5} in die Datenbank {6} hochgeladen.",
                           e.User,
@@ -375,20 +375,20 @@ namespace Velvitra.OnlineAkte.ProviderSvc
                           e.Angelegt.ToString("dd.MM.yyyy"), e.Angelegt.ToString("HH:mm:ss"),
                           e.Az,
                           e.Rubrum,
-                          ao.Database
+                          provider.Database
                           );
             }
             else
             {
                 subject = string.Format("Neue Mitteilung in onlineakte für Kanzlei {0}",
-                        ao.Kanzlei);
+                        provider.Kanzlei);
                 body = string.Format(
                          "Benutzer {0} hat eine Mitteilung am {1} um {2} in der Akte {3} {4} in die Datenbank {5} hochgeladen.",
                          e.User,
                          e.Angelegt.ToString("dd.MM.yyyy"), e.Angelegt.ToString("HH:mm:ss"),
                          e.Az,
                          e.Rubrum,
-                         ao.Database
+                         provider.Database
                          );
             }
             EMailSender.Instance.SendAndFormatEMail(email, subject, body);
